@@ -5,7 +5,7 @@ using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Windows;
 using SOLRONIX.ElementEditorFolder;
-using SOLRONIX.Security;
+using Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;

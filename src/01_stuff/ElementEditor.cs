@@ -16,9 +16,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using Newtonsoft.Json;
-using SOLRONIX.Annotation;
-using SOLRONIX.Annotation.msca;
-using SOLRONIX.Annotation.pipes;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Controls;
@@ -31,12 +28,10 @@ using static SOLRONIX.ElementEditorFolder.SpriteSheetManager;
 using static SOLRONIX.ElementEditorFolder.ConfigurationManager;
 using System.Windows.Media;
 using System.Drawing;
-using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;
 using Autodesk.Revit.DB.Plumbing;
 // Alias, um Ambiguität mit Autodesk.Revit.DB.ViewSheet aufzulösen:
-using WpfSheet = SOLRONIX.Annotation.msca.Sheet;
 using System.Text.Json.Serialization.Metadata;
 using ComboBox = System.Windows.Controls.ComboBox;
 namespace SOLRONIX.ElementEditorFolder
@@ -338,7 +333,7 @@ namespace SOLRONIX.ElementEditorFolder
         }
         private void Validator_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(GenericValidator.Input)) UpdateCanExecute();
+            if (e.PropertyName == nameof(CustomValidator.Input)) UpdateCanExecute();
 
         }
         private void BuildParameters()
@@ -620,8 +615,23 @@ namespace SOLRONIX.ElementEditorFolder
     }
     public class SelectionFilter : ISelectionFilter
     {
+        private readonly HashSet<ElementId>? _allowedIds;
+
+        public SelectionFilter()
+        {
+        }
+
+        // nur diese Elemente dürfen gewählt werden
+        public SelectionFilter(IEnumerable<ElementId> allowedIds)
+        {
+            _allowedIds = new HashSet<ElementId>(allowedIds);
+        }
+
         public bool AllowElement(Element e)
         {
+            if (_allowedIds != null)
+                return _allowedIds.Contains(e.Id);
+
             // akzeptiere FamilyInstance und Pipe/Duct, aber ignoriere PipeInsulation
             return (e is FamilyInstance || e is MEPCurve) && !(e is PipeInsulation);
         }

@@ -513,32 +513,32 @@ namespace SOLRONIX.ElementEditorFolder
         #region Translation
         private void LoadStrings()
         {
-            Resources["chooseString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_Choose");
+            Resources["chooseString"] = SOLRONIX.i18n.GetString("Button_Choose");
 
-            Resources["FamilyString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_Family");
-            Resources["TypeString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_Type");
-            Resources["ElementString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_Element");
+            Resources["FamilyString"] = SOLRONIX.i18n.GetString("Button_Family");
+            Resources["TypeString"] = SOLRONIX.i18n.GetString("Button_Type");
+            Resources["ElementString"] = SOLRONIX.i18n.GetString("Button_Element");
 
-            Resources["InfoString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Ueberschrift_Info");
-            Resources["RequieredString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Ueberschrift_Requiered");
-            Resources["FastenersString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Ueberschrift_Fasteners");
+            Resources["InfoString"] = SOLRONIX.i18n.GetString("Ueberschrift_Info");
+            Resources["RequieredString"] = SOLRONIX.i18n.GetString("Ueberschrift_Requiered");
+            Resources["FastenersString"] = SOLRONIX.i18n.GetString("Ueberschrift_Fasteners");
 
-            Resources["ComponentTypeString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("ComponentType");
-            Resources["EndTypeString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("EndType");
-            Resources["SKeyString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("SKey");
-            Resources["DescriptionString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("LongDescription");
-            Resources["SKeyFallbackString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_SKey_Fallback");
+            Resources["ComponentTypeString"] = SOLRONIX.i18n.GetString("ComponentType");
+            Resources["EndTypeString"] = SOLRONIX.i18n.GetString("EndType");
+            Resources["SKeyString"] = SOLRONIX.i18n.GetString("SKey");
+            Resources["DescriptionString"] = SOLRONIX.i18n.GetString("LongDescription");
+            Resources["SKeyFallbackString"] = SOLRONIX.i18n.GetString("Button_SKey_Fallback");
 
-            Resources["OkString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_Okay");
-            Resources["CancelString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_Cancel");
-            Resources["ApplyString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_Apply");
-            Resources["HelpString"] = SOLRONIX.ElementEditorFolder.i18n.GetString("Button_Help");
+            Resources["OkString"] = SOLRONIX.i18n.GetString("Button_Okay");
+            Resources["CancelString"] = SOLRONIX.i18n.GetString("Button_Cancel");
+            Resources["ApplyString"] = SOLRONIX.i18n.GetString("Button_Apply");
+            Resources["HelpString"] = SOLRONIX.i18n.GetString("Button_Help");
 
-            ValueHeader.Header = SOLRONIX.ElementEditorFolder.i18n.GetString("Heading_Value");
-            ValueHeader2.Header = SOLRONIX.ElementEditorFolder.i18n.GetString("Heading_Value");
+            ValueHeader.Header = SOLRONIX.i18n.GetString("Heading_Value");
+            ValueHeader2.Header = SOLRONIX.i18n.GetString("Heading_Value");
 
-            ValueInPcfHeader.Header = SOLRONIX.ElementEditorFolder.i18n.GetString("Heading_ValueInPcf");
-            ValueInPcfHeader2.Header = SOLRONIX.ElementEditorFolder.i18n.GetString("Heading_ValueInPcf");
+            ValueInPcfHeader.Header = SOLRONIX.i18n.GetString("Heading_ValueInPcf");
+            ValueInPcfHeader2.Header = SOLRONIX.i18n.GetString("Heading_ValueInPcf");
 
         }
         #endregion

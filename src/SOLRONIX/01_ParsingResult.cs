@@ -2,7 +2,7 @@ using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.UI;
-using static PCF_Builder;
+using static SOLRONIX.PCF_Builder;
 
 namespace SOLRONIX
 {

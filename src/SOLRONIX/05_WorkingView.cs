@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PCF_Builder;
+using static SOLRONIX.PCF_Builder;
 
 namespace SOLRONIX
 {
@@ -918,7 +918,7 @@ namespace SOLRONIX
                 docInfo.HiddenElements.Add(id);
 
             Logger.Write($"{desiredHighlight.Count} hervorgehoben, {desiredHidden.Count} versteckt",
-                        PCF_Builder.LogLevel.Debug);
+                        LogLevel.Debug);
         }
 
         public static void VisualizeParsingResultsToElements(

@@ -13,7 +13,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Media.Animation;
-using static PCF_Builder;
+using static SOLRONIX.PCF_Builder;
 
 namespace SOLRONIX
 {

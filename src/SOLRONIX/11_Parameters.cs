@@ -1,5 +1,5 @@
 using Autodesk.Revit.DB;
-using PCF_Builder;
+using static SOLRONIX.PCF_Builder;
 using System.Runtime.InteropServices;
 
 namespace SOLRONIX

@@ -8,7 +8,8 @@ using Autodesk.Revit.UI.Selection;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PCF_Builder;
+using SOLRONIX.ElementEditorFolder;
+using static SOLRONIX.PCF_Builder;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -840,7 +841,7 @@ namespace SOLRONIX
 
                 foreach (var spool in vm.SpoolElements)
                 {
-                    foreach (var el in spool.Elements)
+                    foreach (Element el in spool.Elements)
                     {
                         elementIds.Add(el.Id);
                         elementToSpoolMap[el.Id] = spool;
@@ -848,7 +849,7 @@ namespace SOLRONIX
 
                     foreach (var subspool in spool.SubSpools)
                     {
-                        foreach (var el in subspool.Elements)
+                        foreach (Element el in subspool.Elements)
                         {
                             elementIds.Add(el.Id);
                             elementToSpoolMap[el.Id] = spool;

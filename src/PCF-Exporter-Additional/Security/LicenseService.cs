@@ -1867,6 +1867,7 @@ namespace Security
             Inactive,
             Expired,
             NoMoreSeats,
+            NotFound,
         }
     }
 }

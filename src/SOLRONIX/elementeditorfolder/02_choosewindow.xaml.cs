@@ -1,7 +1,4 @@
 using Autodesk.Revit.DB;
-using SOLRONIX.Annotation;
-using SOLRONIX.Annotation.msca;
-using SOLRONIX.Annotation.pipes;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -330,4 +330,77 @@ namespace SOLRONIX
             return null; // unknown
         }
     }
+
+    internal partial class FilePicker
+    {
+        // --- COM classes of the shell dialogs ---------------------------------
+        [ComImport, Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
+        private class FileOpenDialog
+        {
+        }
+
+        [ComImport, Guid("C0B4E2F3-BA21-4773-8DBA-335EC946EB8B")]
+        private class FileSaveDialog
+        {
+        }
+
+        private const uint FOS_PICKFOLDERS = 0x20;
+        private const uint FOS_FORCEFILESYSTEM = 0x40;
+        private const uint FOS_ALLOWMULTISELECT = 0x200;
+
+        // Shows the open dialog in folder mode (FOS_PICKFOLDERS) for a FolderPicker
+        private protected static bool? ShowFolderDialog(FolderPicker picker, IntPtr owner, bool throwOnError)
+        {
+            var dlg = (IFileDialog)new FileOpenDialog();
+
+            dlg.GetOptions(out uint options);
+            options |= FOS_PICKFOLDERS;
+            if (picker.ForceFileSystem) options |= FOS_FORCEFILESYSTEM;
+            if (picker.Multiselect) options |= FOS_ALLOWMULTISELECT;
+            dlg.SetOptions(options);
+
+            if (!string.IsNullOrEmpty(picker.Title))
+                dlg.SetTitle(picker.Title);
+
+            if (!string.IsNullOrEmpty(picker.InputPath) &&
+                SHCreateItemFromParsingName(picker.InputPath, null, typeof(IShellItem).GUID, out var folder) == 0)
+            {
+                dlg.SetFolder(folder);
+            }
+
+            if (owner == IntPtr.Zero)
+            {
+                owner = Process.GetCurrentProcess().MainWindowHandle;
+                if (owner == IntPtr.Zero)
+                    owner = GetDesktopWindow();
+            }
+
+            int hr = dlg.Show(owner);
+
+            if (hr == ERROR_CANCELLED) return null; // user canceled
+
+            if (hr != 0 && throwOnError)
+                Marshal.ThrowExceptionForHR(hr);
+
+            if (hr != 0 || dlg.GetResult(out var resultItem) != 0) return null;
+
+            resultItem.GetDisplayName(SIGDN.SIGDN_FILESYSPATH, out string? path);
+            picker.ResultPath = path;
+            return true;
+        }
+    }
+
+    internal class FolderPicker : FilePicker
+    {
+        internal string? Title { get; set; }
+        internal string? InputPath { get; set; }
+        internal bool ForceFileSystem { get; set; }
+        internal bool Multiselect { get; set; }
+        internal string? ResultPath { get; set; }
+
+        internal override bool? ShowDialog(IntPtr owner, bool throwOnError = false)
+        {
+            return ShowFolderDialog(this, owner, throwOnError);
+        }
+    }
 }

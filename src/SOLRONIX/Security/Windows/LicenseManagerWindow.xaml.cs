@@ -10,6 +10,108 @@ using SOLRONIX;
 
 namespace Security.Windows
 {
+    internal partial class LicenseManagerWindow : Window
+    {
+        private readonly LicenseManagerViewModel _viewModel = new LicenseManagerViewModel();
+
+        internal LicenseManagerWindow(System.Threading.Tasks.Task<LicenseService.LicenseSnapshot> licenseUpdateTask)
+        {
+            InitializeComponent();
+            SetRevitAsOwner();
+            DataContext = _viewModel;
+
+            // Der Snapshot wird bereits im Hintergrund geladen; das Fenster wartet nur darauf
+            Loaded += async (s, e) => await RunAsync(() => licenseUpdateTask);
+        }
+
+        private void SetRevitAsOwner()
+        {
+            try
+            {
+                if (Globals.MainWindowHandle != IntPtr.Zero)
+                {
+                    var helper = new WindowInteropHelper(this);
+                    helper.Owner = Globals.MainWindowHandle;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Write(ex, LogLevel.Error);
+            }
+        }
+
+        private async void Activate_Click(object sender, RoutedEventArgs e)
+        {
+            string licenseKey = LicenseKeyBox.Text?.Trim();
+            if (string.IsNullOrWhiteSpace(licenseKey))
+            {
+                MessageText.Text = "Bitte einen Lizenzschlüssel eingeben.";
+                return;
+            }
+
+            await RunAsync(() => LicenseService.ActivateAsync(licenseKey));
+        }
+
+        private async void StartTrial_Click(object sender, RoutedEventArgs e)
+        {
+            string licenseKey = LicenseKeyBox.Text?.Trim();
+            string email = TrialEmailBox.Text?.Trim();
+            string company = TrialCompanyBox.Text?.Trim();
+
+            if (string.IsNullOrWhiteSpace(email))
+            {
+                MessageText.Text = "Bitte eine E-Mail-Adresse eingeben.";
+                return;
+            }
+
+            await RunAsync(() => LicenseService.RequestTrialAsync(licenseKey, email, company));
+        }
+
+        private async void Release_Click(object sender, RoutedEventArgs e)
+        {
+            await RunAsync(() => LicenseService.ReleaseAsync());
+        }
+
+        private void Close_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        // Jeder Aufruf endet in ApplySnapshot; ein Fehler des Tasks wird angezeigt
+        private async System.Threading.Tasks.Task RunAsync(Func<System.Threading.Tasks.Task<LicenseService.LicenseSnapshot>> action)
+        {
+            ContentPanel.IsEnabled = false;
+            MessageText.Text = "Bitte warten...";
+
+            try
+            {
+                LicenseService.LicenseSnapshot snapshot = await action();
+                _viewModel.ApplySnapshot(snapshot);
+                MessageText.Text = GetSnapshotMessage(snapshot);
+            }
+            catch (Exception ex)
+            {
+                Logger.Write(ex, LogLevel.Error);
+                MessageText.Text = ex.Message;
+            }
+            finally
+            {
+                ContentPanel.IsEnabled = true;
+            }
+        }
+
+        private static string GetSnapshotMessage(LicenseService.LicenseSnapshot snapshot)
+        {
+            if (snapshot == null || snapshot.IsActive)
+                return string.Empty;
+
+            if (string.IsNullOrWhiteSpace(snapshot.ServerCode))
+                return snapshot.ServerMessage ?? string.Empty;
+
+            return snapshot.ServerMessage + " (" + snapshot.ServerCode + ")";
+        }
+    }
+
     internal sealed class LicenseManagerViewModel : INotifyPropertyChanged
     {
         private bool _isUserBased;

@@ -1,9 +1,8 @@
 using Autodesk.Revit.DB;
 using Newtonsoft.Json;
 using System.Xml;
+using System.IO;
 using System.Runtime.CompilerServices;
-using static SOLRONIX.ElementEditorFolder.PCF_Geometry;
-using static SOLRONIX.CurveHelper;
 
 namespace SOLRONIX.ElementEditorFolder
 {

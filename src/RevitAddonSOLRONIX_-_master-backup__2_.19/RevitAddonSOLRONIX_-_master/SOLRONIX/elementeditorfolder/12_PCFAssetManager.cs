@@ -1,6 +1,5 @@
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
-using static SOLRONIX.ElementEditorFolder.PCF_Geometry;
 
 namespace SOLRONIX.ElementEditorFolder
 {

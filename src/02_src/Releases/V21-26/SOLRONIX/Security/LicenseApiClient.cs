@@ -244,7 +244,7 @@ namespace Security
             var fileName = sourceFile.Name;
 
             var stream = new FileStream(
-                Logger.LogFilePath,
+                logFilePath,
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.ReadWrite);
@@ -285,7 +285,7 @@ namespace Security
             Logger.Flush();
 
             using (var stream = new FileStream(
-                Logger.LogFilePath,
+                logFilePath,
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.ReadWrite))

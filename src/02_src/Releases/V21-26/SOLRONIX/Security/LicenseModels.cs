@@ -62,6 +62,30 @@ namespace Security
         public string AppVersion { get; set; }
     }
 
+    internal sealed class BugReportRequest
+    {
+        [JsonProperty("license_key")]
+        public string LicenseKey { get; set; }
+
+        [JsonProperty("user_identifier")]
+        public string UserIdentifier { get; set; }
+
+        [JsonProperty("user_name")]
+        public string UserName { get; set; }
+
+        [JsonProperty("timezone_id")]
+        public string TimezoneId { get; set; }
+
+        [JsonProperty("machine_identifier")]
+        public string MachineIdentifier { get; set; }
+
+        [JsonProperty("app_version")]
+        public string AppVersion { get; set; }
+
+        [JsonProperty("message")]
+        public string Message { get; set; }
+    }
+
     // Server responses below
 
     internal class ServerResponseBase

@@ -1,0 +1,361 @@
+// Stand-in for Revit (RevitAPIUI): the UI application, documents, selection, dialogs, external events and the ribbon.
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
+using Autodesk.Revit.UI.Selection;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public class ExternalCommandData
+    {
+        public ExternalCommandData(UIApplication application) { Application = application; }
+        public UIApplication Application { get; }
+        public View View => Application.ActiveUIDocument?.Document.ActiveView;
+        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
+    }
+
+    public class UIApplication
+    {
+        /// <summary>Die laufende Sitzung (für RibbonItemEventArgs.Application).</summary>
+        internal static UIApplication Running { get; private set; }
+
+        public UIApplication(Autodesk.Revit.ApplicationServices.Application application)
+        {
+            Application = application;
+            Running = this;
+        }
+
+        public Autodesk.Revit.ApplicationServices.Application Application { get; }
+        public UIDocument ActiveUIDocument { get; private set; }
+        public IntPtr MainWindowHandle => IntPtr.Zero;
+
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
+        public event EventHandler<IdlingEventArgs> Idling;
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
+
+        /// <summary>Öffnet ein Modell und macht es zum aktiven Dokument; seine aktive Ansicht wird aktiviert.</summary>
+        public UIDocument OpenAndActivateDocument(string fileName)
+        {
+            var doc = Application.OpenDocumentFile(fileName);
+            ActiveUIDocument = new UIDocument(doc);
+            RaiseViewActivated(null, doc.ActiveView);
+            return ActiveUIDocument;
+        }
+
+        internal void RaiseViewActivated(View previous, View current) =>
+            ViewActivated?.Invoke(this, new ViewActivatedEventArgs(current.Document, previous, current));
+
+        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
+    }
+
+    public class UIControlledApplication
+    {
+        private readonly UIApplication _uiApplication;
+        private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
+
+        public UIControlledApplication(UIApplication uiApplication)
+        {
+            _uiApplication = uiApplication;
+            ControlledApplication = new ControlledApplication(uiApplication.Application);
+        }
+
+        public ControlledApplication ControlledApplication { get; }
+        public IntPtr MainWindowHandle => _uiApplication.MainWindowHandle;
+
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => _uiApplication.ViewActivated += value; remove => _uiApplication.ViewActivated -= value; }
+        public event EventHandler<IdlingEventArgs> Idling { add => _uiApplication.Idling += value; remove => _uiApplication.Idling -= value; }
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing { add => _uiApplication.ApplicationClosing += value; remove => _uiApplication.ApplicationClosing -= value; }
+
+        public void CreateRibbonTab(string tabName)
+        {
+            if (_tabs.ContainsKey(tabName))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("Tab name is already in use.");
+            _tabs[tabName] = new List<RibbonPanel>();
+            Autodesk.Windows.ComponentManager.Ribbon.Tabs.Add(new Autodesk.Windows.RibbonTab { Id = tabName, Title = tabName });
+        }
+
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            if (!_tabs.TryGetValue(tabName, out var panels))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The tab does not exist.");
+            if (panels.Any(p => p.Name == panelName))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("Panel name is already in use.");
+            var panel = new RibbonPanel(panelName);
+            panels.Add(panel);
+            return panel;
+        }
+
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => _tabs.TryGetValue(tabName, out var p) ? p.ToList() : new List<RibbonPanel>();
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document)
+        {
+            Document = document;
+            Selection = new Autodesk.Revit.UI.Selection.Selection(document);
+        }
+
+        public Document Document { get; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; }
+
+        public View ActiveView
+        {
+            get => Document.ActiveView;
+            set
+            {
+                var previous = Document.ActiveView;
+                SetActiveView(Document, value);
+                if (previous != value) UIApplication.Running?.RaiseViewActivated(previous, value);
+            }
+        }
+
+        private static void SetActiveView(Document doc, View view)
+        {
+            if (doc.IsModifiable)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Cannot change the active view while a transaction is open.");
+            doc.ActiveView = view;
+        }
+
+        public void ShowElements(ICollection<ElementId> elementIds) { }
+        public void ShowElements(ElementId elementId) { }
+        public void RefreshActiveView() { }
+    }
+
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+
+    [Flags]
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+
+    public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
+
+    /// <summary>Schreibt sich auf die Konsole und antwortet aus der Warteschlange <see cref="Answers"/>, sonst mit Cancel.</summary>
+    public class TaskDialog
+    {
+        private readonly List<string> _links = new List<string>();
+
+        /// <summary>Antworten, die der Host oder ein Test vorgibt.</summary>
+        public static Queue<TaskDialogResult> Answers { get; } = new Queue<TaskDialogResult>();
+
+        /// <summary>Jeder gezeigte Dialog (Titel, Anweisung, Inhalt), zum Nachlesen.</summary>
+        public static List<string> Shown { get; } = new List<string>();
+
+        public TaskDialog(string title) { Title = title; }
+
+        public string Title { get; set; }
+        public string MainInstruction { get; set; } = "";
+        public string MainContent { get; set; } = "";
+        public string FooterText { get; set; } = "";
+        public string ExpandedContent { get; set; } = "";
+        public bool AllowCancellation { get; set; } = true;
+        public bool TitleAutoPrefix { get; set; } = true;
+        public TaskDialogIcon MainIcon { get; set; }
+        public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Ok;
+        public TaskDialogResult DefaultButton { get; set; }
+
+        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => AddCommandLink(id, mainContent, "");
+        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent) => _links.Add($"[{id}] {mainContent}");
+
+        public TaskDialogResult Show()
+        {
+            string text = $"TaskDialog '{Title}': {MainInstruction}" + (string.IsNullOrEmpty(MainContent) ? "" : $" | {MainContent}")
+                + (_links.Count > 0 ? " | " + string.Join(" ", _links) : "") + (string.IsNullOrEmpty(FooterText) ? "" : $" | {FooterText}");
+            Shown.Add(text);
+            var answer = Answers.Count > 0 ? Answers.Dequeue() : TaskDialogResult.Cancel;
+            Console.WriteLine($"{text} -> {answer}");
+            return answer;
+        }
+
+        public static TaskDialogResult Show(string title, string mainInstruction) => new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
+
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) =>
+            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
+    }
+
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+
+    /// <summary>Raise ruft den Handler mit der laufenden UIApplication auf, wie Revit es im Leerlauf tut.</summary>
+    public class ExternalEvent : IDisposable
+    {
+        private readonly IExternalEventHandler _handler;
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+
+        public bool IsPending => false;
+
+        public ExternalEventRequest Raise()
+        {
+            _handler.Execute(UIApplication.Running);
+            return ExternalEventRequest.Accepted;
+        }
+
+        public void Dispose() { }
+    }
+
+    public abstract class RibbonItemData
+    {
+        protected RibbonItemData(string name) { Name = name; }
+        public string Name { get; }
+        public string ToolTip { get; set; } = "";
+        public string LongDescription { get; set; } = "";
+    }
+
+    public abstract class ButtonData : RibbonItemData
+    {
+        protected ButtonData(string name, string text) : base(name) { Text = text; }
+        public string Text { get; set; }
+        public System.Windows.Media.ImageSource Image { get; set; }
+        public System.Windows.Media.ImageSource LargeImage { get; set; }
+    }
+
+    public class PushButtonData : ButtonData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
+        {
+            AssemblyName = assemblyName;
+            ClassName = className;
+        }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+    }
+
+    public class SplitButtonData : ButtonData
+    {
+        public SplitButtonData(string name, string text) : base(name, text) { }
+    }
+
+    public abstract class RibbonItem
+    {
+        protected RibbonItem(string name, string text) { Name = name; ItemText = text; }
+        public string Name { get; }
+        public string ItemText { get; set; }
+        public bool Enabled { get; set; } = true;
+        public bool Visible { get; set; } = true;
+        public string ToolTip { get; set; } = "";
+    }
+
+    public class PushButton : RibbonItem
+    {
+        internal PushButton(PushButtonData data) : base(data.Name, data.Text) { ClassName = data.ClassName; AssemblyName = data.AssemblyName; ToolTip = data.ToolTip; }
+        public string ClassName { get; }
+        public string AssemblyName { get; }
+    }
+
+    public class SplitButton : RibbonItem
+    {
+        private readonly List<PushButton> _items = new List<PushButton>();
+        internal SplitButton(SplitButtonData data) : base(data.Name, data.Text) { }
+        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
+        public PushButton AddPushButton(PushButtonData data) { var b = new PushButton(data); _items.Add(b); return b; }
+        public IList<PushButton> GetItems() => _items.ToList();
+    }
+
+    public class RibbonPanel
+    {
+        private readonly List<RibbonItem> _items = new List<RibbonItem>();
+        internal RibbonPanel(string name) { Name = name; }
+        public string Name { get; }
+        public bool Visible { get; set; } = true;
+        public bool Enabled { get; set; } = true;
+
+        public RibbonItem AddItem(RibbonItemData itemData)
+        {
+            RibbonItem item = itemData switch
+            {
+                PushButtonData p => new PushButton(p),
+                SplitButtonData s => new SplitButton(s),
+                _ => throw new Autodesk.Revit.Exceptions.ArgumentException("Unsupported item data."),
+            };
+            _items.Add(item);
+            return item;
+        }
+
+        public IList<RibbonItem> GetItems() => _items.ToList();
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    using Autodesk.Revit.DB.Events;
+
+    public class RibbonItemEventArgs : EventArgs
+    {
+        public UIApplication Application => UIApplication.Running;
+    }
+
+    public class ViewActivatedEventArgs : RevitAPIEventArgs
+    {
+        public ViewActivatedEventArgs(Document document, View previous, View current) { Document = document; PreviousActiveView = previous; CurrentActiveView = current; }
+        public Document Document { get; }
+        public View PreviousActiveView { get; }
+        public View CurrentActiveView { get; }
+        public RevitAPIEventStatus Status => RevitAPIEventStatus.Succeeded;
+    }
+
+    public class IdlingEventArgs : RevitAPIEventArgs { }
+    public class ApplicationClosingEventArgs : RevitAPIEventArgs { }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement }
+
+    public interface ISelectionFilter
+    {
+        bool AllowElement(Element elem);
+        bool AllowReference(Reference reference, XYZ position);
+    }
+
+    /// <summary>Auswahl des Dokuments; PickObject antwortet aus <see cref="Picks"/>, sonst wird abgebrochen.</summary>
+    public class Selection
+    {
+        private readonly Document _document;
+        private List<ElementId> _ids = new List<ElementId>();
+        internal Selection(Document document) { _document = document; }
+
+        /// <summary>Element-Ids, die der Host oder ein Test nacheinander "anklickt".</summary>
+        public static Queue<ElementId> Picks { get; } = new Queue<ElementId>();
+
+        public ICollection<ElementId> GetElementIds() => _ids.ToList();
+        public void SetElementIds(ICollection<ElementId> elementIds) => _ids = elementIds.ToList();
+
+        public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, "");
+        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
+
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
+        {
+            Console.WriteLine($"PickObject: {statusPrompt}");
+            while (Picks.Count > 0)
+            {
+                var element = _document.GetElement(Picks.Dequeue());
+                if (element != null && (selectionFilter == null || selectionFilter.AllowElement(element)))
+                    return new Reference(element);
+            }
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
+        }
+    }
+}
+
