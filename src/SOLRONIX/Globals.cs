@@ -67,6 +67,7 @@ namespace SOLRONIX
         {
             string configDir = Path.Combine(AddinBaseDirectory, VersionNumber, "configs");
             string licDir = Path.Combine(AddinBaseDirectory, ".lic");
+            Directory.CreateDirectory(configDir);
 
             string confFilePath = Path.Combine(AddinBaseDirectory, VersionNumber, "configs", "Source.json");
 
