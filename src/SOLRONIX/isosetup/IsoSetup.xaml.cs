@@ -167,5 +167,11 @@ namespace SOLRONIX
             ConfigManager.Iso.Save();
             _instance.Close(); // Fenster schließen
         }
+
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            ConfigManager.Iso.Reload(); // Einstellungen aus IsoSettings.json zurücksetzen
+            _instance.Close(); // Fenster schließen ohne zu speichern
+        }
     }
 }

@@ -36,6 +36,8 @@ namespace SOLRONIX
 
             if(result == PCF_Builder.ParsingErrorType.Error)
             {
+                if (spool is SpoolElement sp) sp.ExportStatus = ExportStatus.Error;
+                else if (spool is SubSpoolElement ssp) ssp.ExportStatus = ExportStatus.Error;
                 return false;
             }
 
@@ -87,6 +89,9 @@ namespace SOLRONIX
             }
             catch (Exception)
             { 
+                // PnPIso.exe konnte nicht gestartet werden
+                if (spool is SpoolElement sp) sp.ExportStatus = ExportStatus.Error;
+                else if (spool is SubSpoolElement ssp) ssp.ExportStatus = ExportStatus.Error;
                 return false;
             }
 
