@@ -173,7 +173,7 @@ namespace SOLRONIX
 
             if (!object.Equals(currentGroup, targetGroup))
             {
-                map.ReInsert(definition, binding, targetGroup);
+                map.ReInsert(definition, map[definition], targetGroup);
                 Logger.Write($"Updated group for parameter {spDef.Name}", LogLevel.Info);
             }
         }

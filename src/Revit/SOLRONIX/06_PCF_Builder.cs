@@ -557,7 +557,7 @@ namespace SOLRONIX
                 parsingResults.AddRange(BuildSupplementaryAttributes(sb, element, componentType, resolvedElementValues));
 
                 if(!isEquipment)
-                    ReadMaterialFromElement(sb, resolvedElementValues, element);
+                    parsingResults.AddRange(ReadMaterialFromElement(sb, resolvedElementValues, element));
 
 
                 if(!isEquipment)
