@@ -243,6 +243,10 @@ namespace Autodesk.Revit.DB
             Transform = transform;
             Location = new LocationPoint { Owner = this };
             SetNameInternal(symbol.Name);
+            // Typname wie in Revit auch an der Instanz lesbar (Filterregeln auf SYMBOL_NAME_PARAM)
+            var typeName = AddParameter(new InternalDefinition("Type Name", BuiltInParameter.SYMBOL_NAME_PARAM), StorageType.String);
+            typeName.RawValue = symbol.Name;
+            typeName.IsReadOnly = true;
             int i = 0;
             foreach (var def in symbol.ConnectorDefinitions)
             {
