@@ -446,6 +446,12 @@ namespace SOLRONIX.ElementEditorFolder
             }
 
         }
+        // Zellwert der Spalte "Value" im Fenster: in der Beschreibungszeile Beschreibung bzw. Verbindungsreferenz, sonst Wert
+        public string Value
+        {
+            get => DataGridCellType != DataGridCellType.LongDescription ? Wert : IsEquipment ? ConnectionReference : LongDescription;
+            set { if (DataGridCellType != DataGridCellType.LongDescription) Wert = value; else if (IsEquipment) ConnectionReference = value; else LongDescription = value; }
+        }
         public DataGridCellType DataGridCellType { get; set; }
         public bool IsEquipment { get; set; }
 
