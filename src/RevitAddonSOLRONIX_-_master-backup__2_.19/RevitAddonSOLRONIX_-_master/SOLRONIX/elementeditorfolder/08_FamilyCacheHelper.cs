@@ -16,7 +16,7 @@ namespace SOLRONIX.ElementEditorFolder
             );
 
         // Dictionary zur Verwaltung der Cache-Einträge: Key = FamilyID, Value = Textparameter
-        public static Dictionary<string, string> FamilyCache{ get; set; }
+        public static Dictionary<string, string> FamilyCache{ get; set; } = new Dictionary<string, string>();
 
         public static void InitializeCache()
         {
