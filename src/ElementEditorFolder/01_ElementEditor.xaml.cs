@@ -363,6 +363,8 @@ namespace SOLRONIX.ElementEditorFolder
             }
             else
             {
+                // Katalog neu laden: Attributliste und Eingaben des vorigen Elements verwerfen (wie beim Öffnen)
+                ConfigurationManager.DeserializeAll();
                 _viewModel = new ElementEditorViewModel(count, ElementSelector.RootElement, this);
                 this.DataContext = _viewModel;
                 ReadDictionaryToModel(ParameterHelper.ParseElementValuesToDictionary(ElementSelector.RootElement));
