@@ -115,7 +115,7 @@ namespace SOLRONIX
     {
         private object? _selectedSpoolElement;
 
-        public SpoolViewModel(UIApplication uiapp, SpoolEditorRevitHandler handler, ExternalEvent externalEvent, SpoolEditor window)
+        public SpoolViewModel(UIApplication uiapp, SpoolEditorRevitHandler handler, ExternalEvent externalEvent, object window)
         {
             // Der Handler braucht das ViewModel für Pick und Split-Points
             handler.SpoolViewModel = this;

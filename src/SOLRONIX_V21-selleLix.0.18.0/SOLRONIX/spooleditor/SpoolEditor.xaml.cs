@@ -70,10 +70,10 @@ namespace SOLRONIX
                 Logger.Write(ex, LogLevel.Error);
             }
 
-            CloseWindow();
+            CloseWindow(false);
         }
 
-        public static void CloseWindow()
+        public static void CloseWindow(bool close = true)
         {
             lock (_lock)
             {
@@ -86,6 +86,7 @@ namespace SOLRONIX
                             _spoolHandler.SetCommandElementList(new List<Autodesk.Revit.DB.Element>());
                             _spoolHandler.SetCommand(SpoolEditorRevitHandler.Command.SetSelection);
                             _spoolEvent.Raise();
+                            if (close) _instance.Close(); // nicht aus Window_Closing erneut schließen
                         });
                     }
                     catch (Exception ex)
@@ -183,6 +184,9 @@ namespace SOLRONIX
                 if (AddToSelection is Button)
                 {
                     AddToSelection.IsEnabled = true;
+                    AddSplit.IsEnabled = true;
+                    RemoveSplit.IsEnabled = true;
+                    ExportButton.IsEnabled = true;
                 }
             }
         }
