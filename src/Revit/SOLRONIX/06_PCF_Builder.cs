@@ -551,7 +551,7 @@ namespace SOLRONIX
                 else
                 {
                     // Für Pipes kommt kein SKEY, aber der CutLength muss ebenfalls exportiert werden.
-                    BuildCutLength(_builderComponents, element);
+                    BuildCutLength(sb, element);
                 }
 
                 parsingResults.AddRange(BuildSupplementaryAttributes(sb, element, componentType, resolvedElementValues));

@@ -143,9 +143,9 @@ namespace SOLRONIX.ElementEditorFolder
                 if (supplementaryAttribute.Name == "ITEM-DESCRIPTION" && !string.IsNullOrEmpty(supplementaryAttribute.Validator.Input))
                 {
                     stringBuilder.AppendLine("GASKET");
-                    stringBuilder.AppendLine(PCF_Builder.FormatPoint(connector.Origin, PCF_Builder.PointType.END_POINT));
+                    stringBuilder.AppendLine(PCF_Builder.FormatPoint(connector.Origin, PCF_Builder.PointType.END_POINT, connector.Radius));
 
-                    stringBuilder.AppendLine(PCF_Builder.FormatPoint(connector.Origin, PCF_Builder.PointType.END_POINT));
+                    stringBuilder.AppendLine(PCF_Builder.FormatPoint(connector.Origin, PCF_Builder.PointType.END_POINT, connector.Radius));
 
                     // Hier alle Parameter der Dichtung ausgeben
                     foreach (var attr in SupplementaryAttributes.Where(attribute => attribute.ComponentType == "GASKET"))
