@@ -180,6 +180,8 @@ namespace Autodesk.Revit.DB
         }
 
         public ConnectorManager ConnectorManager { get; }
+        /// <summary>Wie in Revit: der Name eines Rohrs ist der Name seines Typs.</summary>
+        public override string Name { get => Document.GetElement(TypeId)?.Name ?? base.Name; set => base.Name = value; }
         public double Diameter => get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble();
         public MEPSystem MEPSystem => Document.GetElement(this.SystemId()) as MEPSystem;
 

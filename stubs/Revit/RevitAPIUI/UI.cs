@@ -333,14 +333,15 @@ namespace Autodesk.Revit.UI.Selection
     public class Selection
     {
         private readonly Document _document;
-        private List<ElementId> _ids = new List<ElementId>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, List<ElementId>> _ids = new();
         internal Selection(Document document) { _document = document; }
 
         /// <summary>Element-Ids, die der Host oder ein Test nacheinander "anklickt".</summary>
         public static Queue<ElementId> Picks { get; } = new Queue<ElementId>();
 
-        public ICollection<ElementId> GetElementIds() => _ids.ToList();
-        public void SetElementIds(ICollection<ElementId> elementIds) => _ids = elementIds.ToList();
+        /// <summary>Wie in Revit gehört die Auswahl zum Dokument, nicht zum UIDocument-Objekt.</summary>
+        public ICollection<ElementId> GetElementIds() => _ids.GetValue(_document, d => new List<ElementId>()).ToList();
+        public void SetElementIds(ICollection<ElementId> elementIds) => _ids.AddOrUpdate(_document, elementIds.ToList());
 
         public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, "");
         public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
