@@ -313,9 +313,6 @@ namespace Autodesk.Revit.DB.Plumbing
         {
             Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_PipeCurves);
         }
-
-        // Revit: der Name eines Rohrs ist der Name seines Rohrtyps
-        public override string Name => Document.GetElement(TypeId)?.Name ?? "";
     }
 
     public class PipeType : ElementType
