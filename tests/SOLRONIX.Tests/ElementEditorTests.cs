@@ -150,6 +150,7 @@ namespace SOLRONIX.Tests
             var shipped = JObject.Parse(new StreamReader(stream).ReadToEnd())["ComponentTypes"];
 
             Assert.Equal(shipped.Select(c => (string)c["Name"]), ConfigurationManager.ComponentTypes.Select(c => c.Name));
+            Assert.Contains(ConfigurationManager.PlaceholderEndTypes, p => p.Key == "BW");
             foreach (var type in ConfigurationManager.ComponentTypes)
             {
                 var keys = shipped.First(c => (string)c["Name"] == type.Name)["PossibleSKeys"]?.Select(s => (string)s["Key"]) ?? Enumerable.Empty<string>();

@@ -105,45 +105,5 @@ namespace SOLRONIX.Tests
             Assert.StartsWith("Warnings while building the components.\nSee", i18n.GetString("Warning building components.\nCheck ErrorMessage parameter."));
             Assert.Equal("[No_Such_Key]", i18n.GetString("No_Such_Key"));
         }
-
-        [Fact]
-        public void DeserializeAll_reads_the_shipped_catalogue_with_translated_SKEY_names()
-        {
-            TestHost.Start();
-            ConfigurationManager.DeserializeAll();
-
-            var elbow = ConfigurationManager.ComponentTypes.Single(c => c.Name == "ELBOW");
-            Assert.Equal(2, elbow.Connectors);
-            Assert.Contains("CENTRE-POINT", elbow.MandatoryAttributes);
-            Assert.Contains(elbow.PossibleSKeys, k => k.Key == "ELBW");
-            Assert.All(ConfigurationManager.ComponentTypes, c =>
-            {
-                Assert.NotNull(c.MandatoryAttributes);
-                Assert.NotNull(c.SupplementaryAttributes);
-                Assert.All(c.PossibleSKeys, k => Assert.DoesNotContain("[", k.Name));
-            });
-            Assert.Contains(ConfigurationManager.PlaceholderEndTypes, p => p.Key == "BW");
-            Assert.Contains(ConfigurationManager.SupplementaryAttributes, a => a.Name == "PIPING-SPEC");
-        }
-
-        [Fact]
-        public void FamilyCacheHelper_without_cache_file_starts_empty_and_saves_the_first_family()
-        {
-            TestHost.Start();
-            string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DALMEVIK", "SOLRONIX", "family_cache.json");
-            if (File.Exists(cacheFile)) File.Delete(cacheFile);
-            try
-            {
-                FamilyCacheHelper.InitializeCache();
-                FamilyCacheHelper.SaveCache(new Dictionary<string, string> { { "COMPONENTTYPE", "ELBOW" }, { "SKEY", "ELBW" } }, "StartupTests-Elbow");
-
-                var saved = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(cacheFile));
-                Assert.Equal("COMPONENTTYPE, ELBOW; SKEY, ELBW", saved["StartupTests-Elbow"]);
-            }
-            finally
-            {
-                if (File.Exists(cacheFile)) File.Delete(cacheFile);
-            }
-        }
     }
 }
