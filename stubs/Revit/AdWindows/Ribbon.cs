@@ -6,7 +6,6 @@ namespace Autodesk.Windows
     public class RibbonTab
     {
         public string Id { get; set; } = "";
-        public string Title { get; set; } = "";
         public bool IsVisible { get; set; } = true;
     }
 

@@ -12,14 +12,11 @@ namespace Autodesk.Revit.ApplicationServices
 
     public class Application
     {
-        private readonly List<Document> _documents = new List<Document>();
-
         /// <summary>Vom Host (Beispiel, Tests) erzeugt: Version, Sprache und angemeldeter Benutzer.</summary>
         public Application(string versionNumber, LanguageType language, string loginUserId)
         {
             VersionNumber = versionNumber;
             SubVersionNumber = versionNumber + ".0";
-            VersionName = "Autodesk Revit " + versionNumber;
             Language = language;
             LoginUserId = loginUserId;
             Username = loginUserId;
@@ -27,14 +24,11 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string VersionNumber { get; }
         public string SubVersionNumber { get; }
-        public string VersionName { get; }
-        public string VersionBuild => VersionNumber + ".0.0";
         public LanguageType Language { get; }
         public string LoginUserId { get; }
         public string Username { get; }
         public string SharedParametersFilename { get; set; } = "";
         public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
-        public IReadOnlyList<Document> Documents => _documents;
 
         public DefinitionFile OpenSharedParameterFile() => DefinitionFile.Read(SharedParametersFilename);
 
@@ -42,30 +36,15 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
 
-        /// <summary>Neues leeres Projekt.</summary>
-        public Document NewProjectDocument(string templateFileName)
-        {
-            var doc = new Document(this, "");
-            _documents.Add(doc);
-            return doc;
-        }
-
         /// <summary>Öffnet ein Modell im JSON-Format des Stand-ins (Ersatz für .rvt).</summary>
         public Document OpenDocumentFile(string modelPathName)
         {
             var doc = ModelFile.Load(this, modelPathName);
-            _documents.Add(doc);
             DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
             return doc;
         }
 
         public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs());
-
-        public void CloseDocument(Document document)
-        {
-            DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(document));
-            _documents.Remove(document);
-        }
     }
 
     /// <summary>Die Anwendung, wie sie IExternalApplication beim Start sieht.</summary>
@@ -75,9 +54,7 @@ namespace Autodesk.Revit.ApplicationServices
         public ControlledApplication(Application application) { _application = application; }
 
         public string VersionNumber => _application.VersionNumber;
-        public string VersionName => _application.VersionName;
         public LanguageType Language => _application.Language;
-        public string SharedParametersFilename { get => _application.SharedParametersFilename; set => _application.SharedParametersFilename = value; }
 
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized
         {
@@ -99,7 +76,7 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.DB.Events
 {
-    public enum RevitAPIEventStatus { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum RevitAPIEventStatus { Succeeded = 0 }
 
     public class RevitAPIEventArgs : EventArgs { }
 
@@ -114,7 +91,6 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentClosingEventArgs : RevitAPIEventArgs
     {
-        public DocumentClosingEventArgs(Document document) { Document = document; }
         public Document Document { get; }
     }
 }

@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
 
         public long Value { get; }
-        public int IntegerValue => (int)Value;
 
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
@@ -29,10 +28,9 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
-        public XYZ GlobalPoint { get; set; }
     }
 
-    public class Element : IDisposable
+    public class Element
     {
         internal readonly List<Parameter> OwnParameters = new List<Parameter>();
         private string _name = "";
@@ -41,13 +39,10 @@ namespace Autodesk.Revit.DB
         {
             Document = document;
             Id = document?.Register(this) ?? ElementId.InvalidElementId;
-            UniqueId = Guid.NewGuid().ToString();
         }
 
         public Document Document { get; }
         public ElementId Id { get; internal set; }
-        public string UniqueId { get; internal set; }
-        public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
         public virtual Category Category { get; internal set; }
         public virtual Location Location { get; internal set; }
         internal ElementId TypeId { get; set; } = ElementId.InvalidElementId;
@@ -66,8 +61,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Elemente, die mit diesem gelöscht werden.</summary>
         internal virtual IEnumerable<Element> Dependents() => Enumerable.Empty<Element>();
         internal virtual void OnDeleting() { }
-
-        public void ChangeTypeId(ElementId typeId) { Document.EnsureModifiable(); TypeId = typeId; }
 
         public bool IsHidden(View view) => view.IsElementHidden(Id);
 
@@ -92,10 +85,6 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter builtInParameter) =>
             Parameters.Cast<Parameter>().FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == builtInParameter);
 
-        public Parameter get_Parameter(Definition definition) =>
-            Parameters.Cast<Parameter>().FirstOrDefault(p => p.Definition == definition ||
-                (definition is ExternalDefinition e && p.IsShared && p.GUID == e.GUID));
-
         /// <summary>Legt einen Parameter an (Modelldatei, gebundene Shared Parameter).</summary>
         internal Parameter AddParameter(Definition definition, StorageType storageType, Guid? guid = null)
         {
@@ -103,8 +92,6 @@ namespace Autodesk.Revit.DB
             OwnParameters.Add(p);
             return p;
         }
-
-        public void Dispose() { }
     }
 
     public class ElementType : Element
@@ -138,7 +125,7 @@ namespace Autodesk.Revit.DB
             new FilteredElementCollector(document).OfClass(typeof(SharedParameterElement)).Cast<SharedParameterElement>().FirstOrDefault(s => s.GuidValue == guid);
     }
 
-    public enum StorageType { None, Integer, Double, String, ElementId }
+    public enum StorageType { Integer, Double, String, ElementId }
 
     public class Parameter
     {
@@ -157,9 +144,6 @@ namespace Autodesk.Revit.DB
         public Guid GUID => _guid ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is not a shared parameter.");
         public bool IsReadOnly { get; internal set; }
         public bool HasValue => _value != null;
-        public ElementId Id => Definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID
-            ? new ElementId(d.BuiltInParameter)
-            : (Element.Document?.SharedParameterId(_guid) ?? ElementId.InvalidElementId);
 
         /// <summary>Längen werden in Fuß gespeichert und in Millimetern angezeigt.</summary>
         internal bool IsLength { get; set; }
@@ -205,8 +189,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> _items;
         internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -235,9 +217,6 @@ namespace Autodesk.Revit.DB
             GUID = guid; DataType = dataType;
         }
         public Guid GUID { get; }
-        public string Description { get; internal set; } = "";
-        public bool Visible { get; internal set; } = true;
-        public bool UserModifiable { get; internal set; } = true;
     }
 
     public class Category
@@ -246,38 +225,30 @@ namespace Autodesk.Revit.DB
         {
             BuiltInCategory = builtInCategory;
             Id = new ElementId(builtInCategory);
-            Name = builtInCategory.ToString().Replace("OST_", "");
         }
 
         public ElementId Id { get; }
-        public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
-        public bool AllowsBoundParameters => true;
         public bool IsTagCategory => false;
         public CategoryType CategoryType => BuiltInCategory == BuiltInCategory.OST_RvtLinks || BuiltInCategory == BuiltInCategory.OST_Views
             ? CategoryType.Internal : CategoryType.Model;
 
-        public static Category GetCategory(Document document, BuiltInCategory builtInCategory) => document.Settings.Categories.get_Item(builtInCategory);
         public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value);
     }
 
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+    public enum CategoryType { Model, Internal }
 
     public class Categories : IEnumerable
     {
         private readonly Dictionary<BuiltInCategory, Category> _items;
         internal Categories() { _items = Enum.GetValues<BuiltInCategory>().Where(c => c != BuiltInCategory.INVALID).Distinct().ToDictionary(c => c, c => new Category(c)); }
-        public int Size => _items.Count;
         public Category get_Item(BuiltInCategory builtInCategory) => _items.TryGetValue(builtInCategory, out var c) ? c : null;
-        public Category get_Item(string name) => _items.Values.FirstOrDefault(c => c.Name == name);
         public IEnumerator GetEnumerator() => _items.Values.GetEnumerator();
     }
 
     public class CategorySet : IEnumerable
     {
         private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Category category) { if (Contains(category)) return false; _items.Add(category); return true; }
         public bool Contains(Category category) => _items.Any(c => c.Id == category.Id);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
@@ -289,9 +260,7 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(Element element) { if (Contains(element)) return false; _items.Add(element); return true; }
-        public int Erase(Element element) => _items.RemoveAll(e => e.Id == element.Id);
         public bool Contains(Element element) => _items.Any(e => e.Id == element.Id);
-        public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -300,7 +269,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId() : this("") { }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
         public string TypeId { get; }
-        public bool Empty() => TypeId.Length == 0;
         public bool Equals(ForgeTypeId other) => other is not null && other.TypeId == TypeId;
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -320,19 +288,12 @@ namespace Autodesk.Revit.DB
 
     public static class GroupTypeId
     {
-        public static ForgeTypeId General { get; } = new ForgeTypeId("autodesk.parameter.group:general-1.0.0");
         public static ForgeTypeId Data { get; } = new ForgeTypeId("autodesk.parameter.group:data-1.0.0");
         public static ForgeTypeId IdentityData { get; } = new ForgeTypeId("autodesk.parameter.group:identityData-1.0.0");
-        public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.parameter.group:text-1.0.0");
-        public static ForgeTypeId Constraints { get; } = new ForgeTypeId("autodesk.parameter.group:constraints-1.0.0");
-        public static ForgeTypeId Plumbing { get; } = new ForgeTypeId("autodesk.parameter.group:plumbing-1.0.0");
-        public static ForgeTypeId Mechanical { get; } = new ForgeTypeId("autodesk.parameter.group:mechanical-1.0.0");
-        public static ForgeTypeId Graphics { get; } = new ForgeTypeId("autodesk.parameter.group:graphics-1.0.0");
     }
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
     }
@@ -342,7 +303,6 @@ namespace Autodesk.Revit.DB
         private static double PerFoot(ForgeTypeId unit) =>
             unit == UnitTypeId.Millimeters ? 304.8 : unit == UnitTypeId.Meters ? 0.3048 : 1.0;
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * PerFoot(unitTypeId);
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / PerFoot(unitTypeId);
     }
 
     /// <summary>Kategorien mit den Zahlenwerten, die Revit für sie verwendet.</summary>
@@ -352,7 +312,6 @@ namespace Autodesk.Revit.DB
         OST_GenericModel = -2000151,
         OST_Views = -2000279,
         OST_MechanicalEquipment = -2001140,
-        OST_PlumbingFixtures = -2001160,
         OST_RvtLinks = -2001352,
         OST_ProjectInformation = -2003101,
         OST_PipingSystem = -2008043,
@@ -360,7 +319,6 @@ namespace Autodesk.Revit.DB
         OST_PipeFitting = -2008049,
         OST_FlexPipeCurves = -2008050,
         OST_PipeAccessory = -2008055,
-        OST_Sprinklers = -2008099,
         OST_PipeInsulations = -2008122,
     }
 
@@ -368,31 +326,24 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
-        ALL_MODEL_DESCRIPTION = -1010103,
         ALL_MODEL_MARK = -1001203,
         SYMBOL_NAME_PARAM = -1002002,
-        ELEM_FAMILY_PARAM = -1002052,
-        ELEM_TYPE_PARAM = -1002051,
         RBS_PIPE_DIAMETER_PARAM = -1140228,
         RBS_PIPE_OUTER_DIAMETER = -1140237,
-        RBS_PIPING_SYSTEM_TYPE_PARAM = -1140335,
-        RBS_SYSTEM_NAME_PARAM = -1140325,
-        CURVE_ELEM_LENGTH = -1004005,
         VIEW_FILTERS = -1006963,
         VIEW_PHASE_FILTER = -1012101,
         VIEW_DETAIL_LEVEL = -1011004,
     }
 
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors }
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section }
-    public enum ViewType { Undefined, ThreeD, FloorPlan, Section, Schedule }
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Reference = 32, Logical = 64, MasterSurface = 96, AnyEnd = 129 }
+    public enum ViewDetailLevel { Coarse, Fine }
+    public enum DisplayStyle { HLR, ShadingWithEdges }
+    public enum ViewFamily { ThreeDimensional }
+    public enum ConnectorType { End = 1, Curve = 2, Reference = 32, MasterSurface = 96 }
 }
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing }
+    public enum StructuralType { NonStructural }
 }
 
 namespace Autodesk.Revit.Exceptions

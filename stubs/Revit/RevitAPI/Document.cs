@@ -39,7 +39,6 @@ namespace Autodesk.Revit.DB
         public string Title { get; internal set; }
         public string PathName { get; internal set; }
         public bool IsFamilyDocument { get; internal set; }
-        public bool IsReadOnly => false;
         public Settings Settings { get; } = new Settings();
         public BindingMap ParameterBindings { get; }
         public Autodesk.Revit.Creation.Document Create { get; }
@@ -48,7 +47,6 @@ namespace Autodesk.Revit.DB
         public View ActiveView { get => _activeView; internal set => _activeView = value; }
 
         internal Transaction OpenTransaction { get; set; }
-        internal TransactionGroup OpenGroup { get; set; }
         public bool IsModifiable => OpenTransaction != null;
 
         internal void EnsureModifiable()
@@ -74,12 +72,8 @@ namespace Autodesk.Revit.DB
 
         internal IEnumerable<Element> AllElements => _elements.Values;
 
-        internal ElementId SharedParameterId(Guid? guid) =>
-            guid.HasValue ? SharedParameterElement.Lookup(this, guid.Value)?.Id ?? ElementId.InvalidElementId : ElementId.InvalidElementId;
-
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id, out var e) ? e : null;
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
-        public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
 
         public ICollection<ElementId> Delete(ElementId elementId)
         {
@@ -95,9 +89,6 @@ namespace Autodesk.Revit.DB
             deleted.Add(elementId);
             return deleted;
         }
-
-        public ICollection<ElementId> Delete(ICollection<ElementId> elementIds) =>
-            elementIds.Where(id => _elements.ContainsKey(id)).SelectMany(id => Delete(id)).ToList();
 
         /// <summary>Die Familie heißt wie die Datei; sie erhält einen Typ gleichen Namens mit zwei gegenüberliegenden End-Connectoren.</summary>
         public bool LoadFamily(string filename, out Family family)
@@ -119,26 +110,19 @@ namespace Autodesk.Revit.DB
         public void Regenerate() { }
 
         public void SaveAs(string filepath) { ModelFile.Save(this, filepath); PathName = filepath; }
-
-        public bool Close(bool saveModified) => true;
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     public class Transaction : IDisposable
     {
         private readonly Document _document;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
-        public Transaction(Document document) : this(document, "") { }
         public Transaction(Document document, string name) { _document = document; Name = name; }
 
         public string Name { get; }
-        public string GetName() => Name;
         public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status == TransactionStatus.Started;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
-        public bool IsValidObject => true;
 
         public TransactionStatus Start()
         {
@@ -147,8 +131,6 @@ namespace Autodesk.Revit.DB
             _document.OpenTransaction = this;
             return _status = TransactionStatus.Started;
         }
-
-        public TransactionStatus Start(string name) => Start();
 
         public TransactionStatus Commit() => End(TransactionStatus.Committed);
         public TransactionStatus RollBack() => End(TransactionStatus.RolledBack);
@@ -171,81 +153,41 @@ namespace Autodesk.Revit.DB
     public class SubTransaction : IDisposable
     {
         private readonly Document _document;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
         public SubTransaction(Document document) { _document = document; }
 
         public TransactionStatus Start()
         {
             if (_document.OpenTransaction == null)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("There is no active transaction open in the document.");
-            return _status = TransactionStatus.Started;
+            return TransactionStatus.Started;
         }
 
-        public TransactionStatus Commit() => _status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => _status;
+        public TransactionStatus RollBack() => TransactionStatus.RolledBack;
         public void Dispose() { }
     }
 
     public class TransactionGroup : IDisposable
     {
         private readonly Document _document;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
-        public TransactionGroup(Document document) : this(document, "") { }
         public TransactionGroup(Document document, string name) { _document = document; Name = name; }
 
         public string Name { get; }
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status == TransactionStatus.Started;
 
         public TransactionStatus Start()
         {
             if (_document.OpenTransaction != null)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction group cannot be started while a transaction is open.");
-            return _status = TransactionStatus.Started;
+            return TransactionStatus.Started;
         }
 
-        public TransactionStatus Commit() => _status = TransactionStatus.Committed;
-        public TransactionStatus Assimilate() => _status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
+        public TransactionStatus Assimilate() => TransactionStatus.Committed;
+        public TransactionStatus RollBack() => TransactionStatus.RolledBack;
         public void Dispose() { }
     }
 
     public abstract class ElementFilter
     {
         public abstract bool PassesFilter(Element element);
-    }
-
-    public class ElementCategoryFilter : ElementFilter
-    {
-        private readonly ElementId _categoryId;
-        public ElementCategoryFilter(BuiltInCategory category) { _categoryId = new ElementId(category); }
-        public ElementCategoryFilter(ElementId categoryId) { _categoryId = categoryId; }
-        public override bool PassesFilter(Element element) => element.Category?.Id == _categoryId;
-    }
-
-    public class ElementMulticategoryFilter : ElementFilter
-    {
-        private readonly HashSet<ElementId> _ids;
-        public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { _ids = categories.Select(c => new ElementId(c)).ToHashSet(); }
-        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) { _ids = categoryIds.ToHashSet(); }
-        public override bool PassesFilter(Element element) => element.Category != null && _ids.Contains(element.Category.Id);
-    }
-
-    public class LogicalOrFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-        public LogicalOrFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-        public LogicalOrFilter(ElementFilter a, ElementFilter b) { _filters = new List<ElementFilter> { a, b }; }
-        public override bool PassesFilter(Element element) => _filters.Any(f => f.PassesFilter(element));
-    }
-
-    public class LogicalAndFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-        public LogicalAndFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-        public LogicalAndFilter(ElementFilter a, ElementFilter b) { _filters = new List<ElementFilter> { a, b }; }
-        public override bool PassesFilter(Element element) => _filters.All(f => f.PassesFilter(element));
     }
 
     public class FilteredElementCollector : IEnumerable<Element>
@@ -272,15 +214,8 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfCategory(BuiltInCategory category) => OfCategoryId(new ElementId(category));
         public FilteredElementCollector OfCategoryId(ElementId categoryId) { _elements = _elements.Where(e => e.Category?.Id == categoryId); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { _elements = _elements.Where(e => e is not ElementType); return this; }
-        public FilteredElementCollector WhereElementIsElementType() { _elements = _elements.Where(e => e is ElementType); return this; }
-        public FilteredElementCollector WherePasses(ElementFilter filter) { _elements = _elements.Where(filter.PassesFilter); return this; }
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { _elements = _elements.Where(e => !ids.Contains(e.Id)); return this; }
 
         public ICollection<ElementId> ToElementIds() => _elements.Select(e => e.Id).ToList();
-        public IList<Element> ToElements() => _elements.ToList();
-        public Element FirstElement() => _elements.FirstOrDefault();
-        public ElementId FirstElementId() => _elements.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
-        public int GetElementCount() => _elements.Count();
 
         public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -308,7 +243,6 @@ namespace Autodesk.Revit.Creation
 
     public class Application
     {
-        public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
         public TypeBinding NewTypeBinding(CategorySet categorySet) => new TypeBinding(categorySet);
     }

@@ -8,14 +8,11 @@ namespace Autodesk.Revit.DB
         public static readonly XYZ BasisY = new XYZ(0, 1, 0);
         public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
 
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
 
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -24,19 +21,12 @@ namespace Autodesk.Revit.DB
         public static XYZ operator *(double d, XYZ a) => a * d;
         public static XYZ operator /(XYZ a, double d) => new XYZ(a.X / d, a.Y / d, a.Z / d);
 
-        public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
-        public XYZ Multiply(double d) => this * d;
-        public XYZ Divide(double d) => this / d;
-        public XYZ Negate() => -this;
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ o) => (this - o).GetLength();
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : this / l; }
-        public double AngleTo(XYZ o) => Math.Acos(Math.Max(-1, Math.Min(1, Normalize().DotProduct(o.Normalize()))));
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) => o != null && DistanceTo(o) <= tolerance;
 
@@ -68,7 +58,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
@@ -80,8 +69,6 @@ namespace Autodesk.Revit.DB
             BasisY = OfVector(right.BasisY),
             BasisZ = OfVector(right.BasisZ),
         };
-
-        public static Transform operator *(Transform a, Transform b) => a.Multiply(b);
 
         /// <summary>Inverse einer orthonormalen Transformation.</summary>
         public Transform Inverse
@@ -106,7 +93,6 @@ namespace Autodesk.Revit.DB
     {
         public bool IsBound { get; protected set; } = true;
         public abstract XYZ GetEndPoint(int index);
-        public double Length => GetEndPoint(0).DistanceTo(GetEndPoint(1));
         public XYZ Evaluate(double parameter, bool normalized) => GetEndPoint(0) + (GetEndPoint(1) - GetEndPoint(0)) * parameter;
     }
 
@@ -140,7 +126,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewDetailLevel DetailLevel { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
-        public bool ComputeReferences { get; set; }
     }
 
     public class Color

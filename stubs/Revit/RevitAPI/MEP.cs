@@ -6,22 +6,12 @@ namespace Autodesk.Revit.DB
     public abstract class Location
     {
         internal Element Owner { get; set; }
-        public abstract bool Move(XYZ translation);
         public abstract bool Rotate(Line axis, double angle);
     }
 
     public class LocationPoint : Location
     {
         public XYZ Point => ((FamilyInstance)Owner).Transform.Origin;
-        public double Rotation => Math.Atan2(((FamilyInstance)Owner).Transform.BasisX.Y, ((FamilyInstance)Owner).Transform.BasisX.X);
-
-        public override bool Move(XYZ translation)
-        {
-            Owner.Document.EnsureModifiable();
-            var fi = (FamilyInstance)Owner;
-            fi.Transform = Transform.CreateTranslation(translation).Multiply(fi.Transform);
-            return true;
-        }
 
         public override bool Rotate(Line axis, double angle)
         {
@@ -36,13 +26,6 @@ namespace Autodesk.Revit.DB
     {
         public Curve Curve { get; set; }
 
-        public override bool Move(XYZ translation)
-        {
-            Owner.Document.EnsureModifiable();
-            Curve = Line.CreateBound(Curve.GetEndPoint(0) + translation, Curve.GetEndPoint(1) + translation);
-            return true;
-        }
-
         public override bool Rotate(Line axis, double angle)
         {
             Owner.Document.EnsureModifiable();
@@ -51,9 +34,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
     }
-
-    public enum Domain { Undefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
-    public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
 
     /// <summary>Connector-Definition eines Familientyps im lokalen Koordinatensystem.</summary>
     internal class ConnectorDefinition
@@ -79,14 +59,10 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
         public int Id { get; }
         public ConnectorType ConnectorType { get; internal set; } = ConnectorType.End;
-        public Domain Domain => Domain.DomainPiping;
-        public ConnectorProfileType Shape => ConnectorProfileType.Round;
         public XYZ Origin => _origin();
         public double Radius => RadiusSource();
-        public double Diameter => 2 * Radius;
         public bool IsConnected => _refs.Count > 0;
         public MEPSystem MEPSystem => Owner.Document.GetElement(Owner.SystemId()) as MEPSystem;
-        public ConnectorManager ConnectorManager => Owner.GetConnectorManager();
 
         public Transform CoordinateSystem
         {
@@ -134,22 +110,17 @@ namespace Autodesk.Revit.DB
     public class ConnectorSet : IEnumerable
     {
         private readonly List<Connector> _items;
-        public ConnectorSet() { _items = new List<Connector>(); }
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Connector connector) { if (_items.Contains(connector)) return false; _items.Add(connector); return true; }
-        public bool Contains(Connector connector) => _items.Contains(connector);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     public class ConnectorManager
     {
-        internal ConnectorManager(Element owner, List<Connector> connectors) { Owner = owner; ConnectorList = connectors; }
+        internal ConnectorManager(List<Connector> connectors) { ConnectorList = connectors; }
         internal List<Connector> ConnectorList { get; }
-        public Element Owner { get; }
         public ConnectorSet Connectors => new ConnectorSet(ConnectorList);
-        public ConnectorSet UnusedConnectors => new ConnectorSet(ConnectorList.Where(c => !c.IsConnected));
         public Connector Lookup(int index) => ConnectorList.FirstOrDefault(c => c.Id == index);
     }
 
@@ -176,14 +147,13 @@ namespace Autodesk.Revit.DB
             XYZ P(int i) => location.Curve.GetEndPoint(i);
             _connectors.Add(new Connector(this, 0, () => P(0), () => P(0) - P(1), () => Diameter / 2));
             _connectors.Add(new Connector(this, 1, () => P(1), () => P(1) - P(0), () => Diameter / 2));
-            ConnectorManager = new ConnectorManager(this, _connectors);
+            ConnectorManager = new ConnectorManager(_connectors);
         }
 
         public ConnectorManager ConnectorManager { get; }
         /// <summary>Wie in Revit: der Name eines Rohrs ist der Name seines Typs.</summary>
         public override string Name { get => Document.GetElement(TypeId)?.Name ?? base.Name; set => base.Name = value; }
         public double Diameter => get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble();
-        public MEPSystem MEPSystem => Document.GetElement(this.SystemId()) as MEPSystem;
 
         internal override void OnDeleting() => _connectors.ForEach(c => c.DisconnectAll());
     }
@@ -255,16 +225,13 @@ namespace Autodesk.Revit.DB
                 var d = def;
                 _connectors.Add(new Connector(this, i++, () => Transform.OfPoint(d.Origin), () => Transform.OfVector(d.Direction), () => d.Radius));
             }
-            MEPModel = _connectors.Count > 0 ? new MechanicalFitting(new ConnectorManager(this, _connectors)) : null;
+            MEPModel = _connectors.Count > 0 ? new MechanicalFitting(new ConnectorManager(_connectors)) : null;
         }
 
         internal Transform Transform { get; set; }
         public FamilySymbol Symbol { get; }
         public MEPModel MEPModel { get; }
-        public XYZ HandOrientation => Transform.BasisX;
-        public XYZ FacingOrientation => Transform.BasisY;
         public Transform GetTransform() => new Transform(Transform);
-        public Transform GetTotalTransform() => GetTransform();
         public GeometryElement GetOriginalGeometry(Options options) => new GeometryElement();
 
         internal override void OnDeleting() => _connectors.ForEach(c => c.DisconnectAll());
@@ -288,8 +255,7 @@ namespace Autodesk.Revit.DB
 
     public class FillPattern
     {
-        internal FillPattern(string name, bool solid) { Name = name; IsSolidFill = solid; }
-        public string Name { get; }
+        internal FillPattern(bool solid) { IsSolidFill = solid; }
         public bool IsSolidFill { get; }
     }
 
@@ -299,7 +265,7 @@ namespace Autodesk.Revit.DB
         internal FillPatternElement(Document document, string name, bool solid) : base(document)
         {
             SetNameInternal(name);
-            _pattern = new FillPattern(name, solid);
+            _pattern = new FillPattern(solid);
         }
         public FillPattern GetFillPattern() => _pattern;
     }

@@ -6,8 +6,7 @@ namespace Autodesk.Revit.DB
 {
     public class DefinitionFile
     {
-        internal DefinitionFile(string filename) { Filename = filename; }
-        public string Filename { get; }
+        internal DefinitionFile() { }
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
 
         /// <summary>Liest eine Shared-Parameter-Textdatei (GROUP- und PARAM-Zeilen, tabulatorgetrennt).</summary>
@@ -15,7 +14,7 @@ namespace Autodesk.Revit.DB
         {
             if (string.IsNullOrEmpty(filename) || !File.Exists(filename))
                 return null;
-            var file = new DefinitionFile(filename);
+            var file = new DefinitionFile();
             var groupNames = new Dictionary<string, string>();
             foreach (var line in File.ReadAllLines(filename))
             {
@@ -25,12 +24,7 @@ namespace Autodesk.Revit.DB
                 else if (f[0] == "PARAM" && f.Length >= 6 && groupNames.TryGetValue(f[5], out var groupName))
                 {
                     var group = file.Groups.get_Item(groupName) ?? file.Groups.Add(groupName);
-                    var def = new ExternalDefinition(f[2], Guid.Parse(f[1]), DataTypeFromFile(f[3]))
-                    {
-                        Visible = f.Length <= 6 || f[6] != "0",
-                        Description = f.Length > 7 ? f[7] : "",
-                        UserModifiable = f.Length <= 8 || f[8] != "0",
-                    };
+                    var def = new ExternalDefinition(f[2], Guid.Parse(f[1]), DataTypeFromFile(f[3]));
                     group.Definitions.Add(def);
                 }
             }
@@ -55,14 +49,11 @@ namespace Autodesk.Revit.DB
             : StorageType.String;
     }
 
-    public class DefinitionGroups : IEnumerable
+    public class DefinitionGroups
     {
         private readonly List<DefinitionGroup> _groups = new List<DefinitionGroup>();
-        public int Size => _groups.Count;
         public DefinitionGroup get_Item(string name) => _groups.FirstOrDefault(g => g.Name == name);
-        public DefinitionGroup Create(string name) => Add(name);
         internal DefinitionGroup Add(string name) { var g = new DefinitionGroup(name); _groups.Add(g); return g; }
-        public IEnumerator GetEnumerator() => _groups.GetEnumerator();
     }
 
     public class DefinitionGroup
@@ -75,8 +66,6 @@ namespace Autodesk.Revit.DB
     public class Definitions : IEnumerable<Definition>
     {
         private readonly List<Definition> _items = new List<Definition>();
-        public int Size => _items.Count;
-        public Definition get_Item(string name) => _items.FirstOrDefault(d => d.Name == name);
         internal void Add(Definition d) => _items.Add(d);
         public IEnumerator<Definition> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -92,30 +81,23 @@ namespace Autodesk.Revit.DB
 
     public class InstanceBinding : ElementBinding
     {
-        public InstanceBinding() : base(null) { }
         public InstanceBinding(CategorySet categories) : base(categories) { }
     }
 
     public class TypeBinding : ElementBinding
     {
-        public TypeBinding() : base(null) { }
         public TypeBinding(CategorySet categories) : base(categories) { }
     }
 
     /// <summary>Bindungen der Shared Parameter an Kategorien; gebundene Elemente tragen danach den Parameter.</summary>
-    public class BindingMap : IEnumerable
+    public class BindingMap
     {
         private readonly Document _document;
         private readonly Dictionary<Guid, (ExternalDefinition Definition, ElementBinding Binding)> _items = new();
 
         internal BindingMap(Document document) { _document = document; }
 
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-
         private static Guid? GuidOf(Definition definition) => (definition as ExternalDefinition)?.GUID;
-
-        public bool Insert(Definition key, Binding item) => Insert(key, item, null);
 
         public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId)
         {
@@ -143,12 +125,7 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool Contains(Definition key) => GuidOf(key) is Guid g && _items.ContainsKey(g);
-        public bool Remove(Definition key) { _document.EnsureModifiable(); return GuidOf(key) is Guid g && _items.Remove(g); }
-
         public Binding this[Definition key] => GuidOf(key) is Guid g && _items.TryGetValue(g, out var e) ? e.Binding : null;
-
-        public IEnumerator GetEnumerator() => _items.Values.Select(v => v.Binding).GetEnumerator();
 
         internal IEnumerable<(ExternalDefinition Definition, ElementBinding Binding)> Entries => _items.Values;
 

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
             SurfaceForegroundPatternId = other.SurfaceForegroundPatternId;
             Transparency = other.Transparency;
             ProjectionLineWeight = other.ProjectionLineWeight;
-            Halftone = other.Halftone;
         }
 
         public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
@@ -19,7 +18,6 @@ namespace Autodesk.Revit.DB
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public int Transparency { get; private set; }
         public int ProjectionLineWeight { get; private set; } = -1;
-        public bool Halftone { get; private set; }
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
@@ -31,7 +29,6 @@ namespace Autodesk.Revit.DB
             Transparency = transparency; return this;
         }
         public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
-        public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
     }
 
     public class ViewFamilyType : ElementType
@@ -67,10 +64,9 @@ namespace Autodesk.Revit.DB
             new ElementId(BuiltInParameter.VIEW_FILTERS), new ElementId(BuiltInParameter.VIEW_DETAIL_LEVEL), new ElementId(BuiltInParameter.VIEW_PHASE_FILTER),
         };
 
-        internal View(Document document, string name, ViewType viewType) : base(document)
+        internal View(Document document, string name) : base(document)
         {
             SetNameInternal(UniqueName(document, name));
-            ViewType = viewType;
             Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_Views);
             AddParameter(new InternalDefinition("Phase Filter", BuiltInParameter.VIEW_PHASE_FILTER), StorageType.ElementId).RawValue = ElementId.InvalidElementId;
         }
@@ -95,7 +91,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public ViewType ViewType { get; }
         public bool IsTemplate { get; internal set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
         public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
@@ -133,11 +128,8 @@ namespace Autodesk.Revit.DB
             if (!FilterOwner.Filters.ContainsKey(filterId)) FilterOwner.Filters[filterId] = new ViewFilterSettings();
         }
         public void RemoveFilter(ElementId filterId) { Document.EnsureModifiable(); FilterOwner.Filters.Remove(filterId); }
-        public bool IsFilterApplied(ElementId filterId) => FilterOwner.Filters.ContainsKey(filterId);
         public void SetFilterOverrides(ElementId filterId, OverrideGraphicSettings settings) { Document.EnsureModifiable(); FilterSettings(filterId).Overrides = new OverrideGraphicSettings(settings); }
         public OverrideGraphicSettings GetFilterOverrides(ElementId filterId) => new OverrideGraphicSettings(FilterSettings(filterId).Overrides);
-        public void SetFilterVisibility(ElementId filterId, bool visible) { Document.EnsureModifiable(); FilterSettings(filterId).Visible = visible; }
-        public bool GetFilterVisibility(ElementId filterId) => FilterSettings(filterId).Visible;
         public void SetIsFilterEnabled(ElementId filterId, bool enable) { Document.EnsureModifiable(); FilterSettings(filterId).Enabled = enable; }
         public bool GetIsFilterEnabled(ElementId filterId) => FilterSettings(filterId).Enabled;
 
@@ -149,15 +141,12 @@ namespace Autodesk.Revit.DB
             if (hide) HiddenCategories.Add(categoryId); else HiddenCategories.Remove(categoryId);
         }
         public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings settings) { Document.EnsureModifiable(); CategoryOverrides[categoryId] = new OverrideGraphicSettings(settings); }
-        public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) =>
-            CategoryOverrides.TryGetValue(categoryId, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings settings) { Document.EnsureModifiable(); ElementOverrides[elementId] = new OverrideGraphicSettings(settings); }
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             ElementOverrides.TryGetValue(elementId, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
 
         public void HideElements(ICollection<ElementId> elementIds) { Document.EnsureModifiable(); foreach (var id in elementIds) HiddenElements.Add(id); }
-        public void UnhideElements(ICollection<ElementId> elementIds) { Document.EnsureModifiable(); foreach (var id in elementIds) HiddenElements.Remove(id); }
         internal bool IsElementHidden(ElementId id) => HiddenElements.Contains(id);
 
         public View CreateViewTemplate()
@@ -183,15 +172,12 @@ namespace Autodesk.Revit.DB
 
         public IList<ElementId> GetTemplateParameterIds() =>
             IsTemplate ? TemplateParameterIds.Where(id => !NonControlledTemplateParameterIds.Contains(id)).ToList() : new List<ElementId>();
-        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => NonControlledTemplateParameterIds.ToList();
         public void SetNonControlledTemplateParameterIds(ICollection<ElementId> ids) { Document.EnsureModifiable(); NonControlledTemplateParameterIds = ids.ToList(); }
     }
 
     public class View3D : View
     {
-        internal View3D(Document document, string name) : base(document, name, ViewType.ThreeD) { }
-
-        public bool IsPerspective => false;
+        internal View3D(Document document, string name) : base(document, name) { }
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
@@ -239,8 +225,6 @@ namespace Autodesk.Revit.DB
     public static class ParameterFilterRuleFactory
     {
         public static FilterRule CreateEqualsRule(ElementId parameterId, string value) => new ValueFilterRule(parameterId, "Equals", value);
-        public static FilterRule CreateEqualsRule(ElementId parameterId, int value) => new ValueFilterRule(parameterId, "Equals", value);
-        public static FilterRule CreateNotEqualsRule(ElementId parameterId, string value) => new ValueFilterRule(parameterId, "NotEquals", value);
         public static FilterRule CreateNotEqualsRule(ElementId parameterId, int value) => new ValueFilterRule(parameterId, "NotEquals", value);
         public static FilterRule CreateHasValueParameterRule(ElementId parameterId) => new ValueFilterRule(parameterId, "HasValue", null);
     }
@@ -273,23 +257,11 @@ namespace Autodesk.Revit.DB
             return new ParameterFilterElement(document, name, categories);
         }
 
-        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
-        {
-            var f = Create(document, name, categories);
-            f._filter = elementFilter;
-            return f;
-        }
-
         public static bool IsNameUnique(Document document, string name) =>
             !new FilteredElementCollector(document).OfClass(typeof(ParameterFilterElement)).Any(f => f.Name == name);
 
         public bool SetElementFilter(ElementFilter elementFilter) { Document.EnsureModifiable(); _filter = elementFilter; return true; }
         public ElementFilter GetElementFilter() => _filter;
         public ICollection<ElementId> GetCategories() => _categories.ToList();
-        public void SetCategories(ICollection<ElementId> categories) { Document.EnsureModifiable(); _categories = categories.ToList(); }
-
-        /// <summary>Ob das Element vom Filter erfasst wird (Kategorie und Regeln).</summary>
-        internal bool Matches(Element element) =>
-            element.Category != null && _categories.Contains(element.Category.Id) && (_filter == null || _filter.PassesFilter(element));
     }
 }

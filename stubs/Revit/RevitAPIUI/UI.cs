@@ -6,7 +6,7 @@ using Autodesk.Revit.UI.Selection;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum Result { Failed = -1, Succeeded = 0 }
 
     public interface IExternalCommand
     {
@@ -24,7 +24,6 @@ namespace Autodesk.Revit.UI
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
         public View View => Application.ActiveUIDocument?.Document.ActiveView;
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
     }
 
     public class UIApplication
@@ -51,15 +50,12 @@ namespace Autodesk.Revit.UI
         {
             var doc = Application.OpenDocumentFile(fileName);
             ActiveUIDocument = new UIDocument(doc);
-            RaiseViewActivated(null, doc.ActiveView);
+            RaiseViewActivated(doc.ActiveView);
             return ActiveUIDocument;
         }
 
-        internal void RaiseViewActivated(View previous, View current) =>
-            ViewActivated?.Invoke(this, new ViewActivatedEventArgs(current.Document, previous, current));
-
-        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
-        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
+        internal void RaiseViewActivated(View current) =>
+            ViewActivated?.Invoke(this, new ViewActivatedEventArgs(current.Document, current));
     }
 
     public class UIControlledApplication
@@ -74,7 +70,6 @@ namespace Autodesk.Revit.UI
         }
 
         public ControlledApplication ControlledApplication { get; }
-        public IntPtr MainWindowHandle => _uiApplication.MainWindowHandle;
 
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => _uiApplication.ViewActivated += value; remove => _uiApplication.ViewActivated -= value; }
         public event EventHandler<IdlingEventArgs> Idling { add => _uiApplication.Idling += value; remove => _uiApplication.Idling -= value; }
@@ -85,7 +80,7 @@ namespace Autodesk.Revit.UI
             if (_tabs.ContainsKey(tabName))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Tab name is already in use.");
             _tabs[tabName] = new List<RibbonPanel>();
-            Autodesk.Windows.ComponentManager.Ribbon.Tabs.Add(new Autodesk.Windows.RibbonTab { Id = tabName, Title = tabName });
+            Autodesk.Windows.ComponentManager.Ribbon.Tabs.Add(new Autodesk.Windows.RibbonTab { Id = tabName });
         }
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
@@ -98,8 +93,6 @@ namespace Autodesk.Revit.UI
             panels.Add(panel);
             return panel;
         }
-
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => _tabs.TryGetValue(tabName, out var p) ? p.ToList() : new List<RibbonPanel>();
     }
 
     public class UIDocument
@@ -120,7 +113,7 @@ namespace Autodesk.Revit.UI
             {
                 var previous = Document.ActiveView;
                 SetActiveView(Document, value);
-                if (previous != value) UIApplication.Running?.RaiseViewActivated(previous, value);
+                if (previous != value) UIApplication.Running?.RaiseViewActivated(value);
             }
         }
 
@@ -130,20 +123,16 @@ namespace Autodesk.Revit.UI
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("Cannot change the active view while a transaction is open.");
             doc.ActiveView = view;
         }
-
-        public void ShowElements(ICollection<ElementId> elementIds) { }
-        public void ShowElements(ElementId elementId) { }
-        public void RefreshActiveView() { }
     }
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, CommandLink1 = 1001 }
 
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogCommonButtons { Ok = 1, Yes = 2, No = 4, Cancel = 8 }
 
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001 }
 
-    public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
+    public enum TaskDialogIcon { TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation }
 
     /// <summary>Schreibt sich auf die Konsole und antwortet aus der Warteschlange <see cref="Answers"/>, sonst mit Cancel.</summary>
     public class TaskDialog
@@ -162,9 +151,6 @@ namespace Autodesk.Revit.UI
         public string MainInstruction { get; set; } = "";
         public string MainContent { get; set; } = "";
         public string FooterText { get; set; } = "";
-        public string ExpandedContent { get; set; } = "";
-        public bool AllowCancellation { get; set; } = true;
-        public bool TitleAutoPrefix { get; set; } = true;
         public TaskDialogIcon MainIcon { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Ok;
         public TaskDialogResult DefaultButton { get; set; }
@@ -183,9 +169,6 @@ namespace Autodesk.Revit.UI
         }
 
         public static TaskDialogResult Show(string title, string mainInstruction) => new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
-
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) =>
-            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
     }
 
     public interface IExternalEventHandler
@@ -194,25 +177,21 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted }
 
     /// <summary>Raise ruft den Handler mit der laufenden UIApplication auf, wie Revit es im Leerlauf tut.</summary>
-    public class ExternalEvent : IDisposable
+    public class ExternalEvent
     {
         private readonly IExternalEventHandler _handler;
         private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
 
-        public bool IsPending => false;
-
         public ExternalEventRequest Raise()
         {
             _handler.Execute(UIApplication.Running);
             return ExternalEventRequest.Accepted;
         }
-
-        public void Dispose() { }
     }
 
     public abstract class RibbonItemData
@@ -253,7 +232,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string ItemText { get; set; }
         public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
         public string ToolTip { get; set; } = "";
     }
 
@@ -266,20 +244,16 @@ namespace Autodesk.Revit.UI
 
     public class SplitButton : RibbonItem
     {
-        private readonly List<PushButton> _items = new List<PushButton>();
         internal SplitButton(SplitButtonData data) : base(data.Name, data.Text) { }
         public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-        public PushButton AddPushButton(PushButtonData data) { var b = new PushButton(data); _items.Add(b); return b; }
-        public IList<PushButton> GetItems() => _items.ToList();
+        public PushButton AddPushButton(PushButtonData data) => new PushButton(data);
     }
 
     public class RibbonPanel
     {
-        private readonly List<RibbonItem> _items = new List<RibbonItem>();
         internal RibbonPanel(string name) { Name = name; }
         public string Name { get; }
         public bool Visible { get; set; } = true;
-        public bool Enabled { get; set; } = true;
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
@@ -289,11 +263,8 @@ namespace Autodesk.Revit.UI
                 SplitButtonData s => new SplitButton(s),
                 _ => throw new Autodesk.Revit.Exceptions.ArgumentException("Unsupported item data."),
             };
-            _items.Add(item);
             return item;
         }
-
-        public IList<RibbonItem> GetItems() => _items.ToList();
     }
 }
 
@@ -308,9 +279,8 @@ namespace Autodesk.Revit.UI.Events
 
     public class ViewActivatedEventArgs : RevitAPIEventArgs
     {
-        public ViewActivatedEventArgs(Document document, View previous, View current) { Document = document; PreviousActiveView = previous; CurrentActiveView = current; }
+        public ViewActivatedEventArgs(Document document, View current) { Document = document; CurrentActiveView = current; }
         public Document Document { get; }
-        public View PreviousActiveView { get; }
         public View CurrentActiveView { get; }
         public RevitAPIEventStatus Status => RevitAPIEventStatus.Succeeded;
     }
@@ -321,7 +291,7 @@ namespace Autodesk.Revit.UI.Events
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement }
+    public enum ObjectType { Element }
 
     public interface ISelectionFilter
     {
@@ -342,9 +312,6 @@ namespace Autodesk.Revit.UI.Selection
         /// <summary>Wie in Revit gehört die Auswahl zum Dokument, nicht zum UIDocument-Objekt.</summary>
         public ICollection<ElementId> GetElementIds() => _ids.GetValue(_document, d => new List<ElementId>()).ToList();
         public void SetElementIds(ICollection<ElementId> elementIds) => _ids.AddOrUpdate(_document, elementIds.ToList());
-
-        public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, "");
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
 
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
