@@ -77,6 +77,7 @@ foreach (string name in commands)
         var e = ex is TargetInvocationException t ? t.InnerException : ex;
         Console.WriteLine($"{name}: Failed, {e.GetType().Name}: {e.Message.Trim()}");
     }
+    uiApp.RaiseIdling(); // Revit idles between clicks
 }
 
 if (save != null)
@@ -84,4 +85,8 @@ if (save != null)
     uidoc.Document.SaveAs(Path.GetFullPath(save));
     Console.WriteLine($"Saved {save}");
 }
+
+// Revit closes the document and shuts down
+app.CloseDocument(uidoc.Document);
+uiApp.RaiseApplicationClosing();
 return 0;

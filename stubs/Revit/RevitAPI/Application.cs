@@ -45,6 +45,11 @@ namespace Autodesk.Revit.ApplicationServices
         }
 
         public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs());
+
+        public void CloseDocument(Document document)
+        {
+            DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(document));
+        }
     }
 
     /// <summary>Die Anwendung, wie sie IExternalApplication beim Start sieht.</summary>
@@ -91,6 +96,7 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentClosingEventArgs : RevitAPIEventArgs
     {
+        public DocumentClosingEventArgs(Document document) { Document = document; }
         public Document Document { get; }
     }
 }

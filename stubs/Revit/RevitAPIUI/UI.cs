@@ -56,6 +56,9 @@ namespace Autodesk.Revit.UI
 
         internal void RaiseViewActivated(View current) =>
             ViewActivated?.Invoke(this, new ViewActivatedEventArgs(current.Document, current));
+
+        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
     }
 
     public class UIControlledApplication
