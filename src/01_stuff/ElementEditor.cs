@@ -367,7 +367,8 @@ namespace SOLRONIX.ElementEditorFolder
                 Wert = "",
                 DataGridCellType = DataGridCellType.ComboBox,
                 IsNeeded = NeedsEndType,
-                _elementEditorViewModel = this
+                _elementEditorViewModel = this,
+                PlaceholderEndType = this.PlaceholderEndType
             });
             requiredParameters.Add(new ParameterEntry()
             {

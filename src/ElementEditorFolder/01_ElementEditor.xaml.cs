@@ -287,11 +287,7 @@ namespace SOLRONIX.ElementEditorFolder
                     Logger.Write("No parameters found", LogLevel.Error, "ReadDictionaryToModel", "Z:\\09_Softwareentwicklung\\Addins\\001 PCF Exporter\\01_src\\V21-26\\SOLRONIX\\elementeditorfolder\\01_ElementEditor.xaml.cs");
                     return;
                 }
-                ConfigurationManager.SupplementaryAttributes = ConfigurationManager.SupplementaryAttributes
-                                           .Where(p => _viewModel.ComponentType.SupplementaryAttributes.Contains(p.Name))
-                                           .ToArray();
-
-                foreach (var supplementaryAttribute in ConfigurationManager.SupplementaryAttributes)
+                foreach (var supplementaryAttribute in _viewModel.supplementaryAttributes)
                 {
                     if (!dictionary.TryGetValue(supplementaryAttribute.Name, out string? input))
                     {
@@ -321,9 +317,9 @@ namespace SOLRONIX.ElementEditorFolder
             if (!string.IsNullOrEmpty(_viewModel.ConnectionReference))
                 dictionary.Add("CONNECTION-REFERENCE", _viewModel.ConnectionReference);
 
-            if (ConfigurationManager.SupplementaryAttributes != null)
+            if (_viewModel.supplementaryAttributes != null)
             {
-                foreach (var supplementaryAttribute in ConfigurationManager.SupplementaryAttributes)
+                foreach (var supplementaryAttribute in _viewModel.supplementaryAttributes)
                 {
                     if (supplementaryAttribute is not null && supplementaryAttribute.Name is not null && supplementaryAttribute.Validator?.Input is not null)
                         dictionary.Add(supplementaryAttribute.Name, supplementaryAttribute.Validator.Input);

@@ -114,11 +114,15 @@ namespace SOLRONIX
     public class SpoolViewModel : INotifyPropertyChanged
     {
         private object? _selectedSpoolElement;
+        private readonly SpoolEditorRevitHandler _handler;
+        private readonly ExternalEvent _externalEvent;
 
         public SpoolViewModel(UIApplication uiapp, SpoolEditorRevitHandler handler, ExternalEvent externalEvent, object window)
         {
             // Der Handler braucht das ViewModel für Pick und Split-Points
             handler.SpoolViewModel = this;
+            _handler = handler;
+            _externalEvent = externalEvent;
             ReloadVM(uiapp);
         }
 
@@ -131,6 +135,13 @@ namespace SOLRONIX
             {
                 _selectedSpoolElement = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedSpoolElement)));
+
+                // Gewählten Spool bzw. Subspool in der Arbeitsansicht hervorheben
+                ElementSet? elements = value is SpoolElement spool ? spool.Elements : (value as SubSpoolElement)?.Elements;
+                if (elements == null) return;
+                _handler.SetCommandElementList(elements.Cast<Element>().ToList());
+                _handler.SetCommand(SpoolEditorRevitHandler.Command.SetSelection);
+                _externalEvent.Raise();
             }
         }
 

@@ -21,7 +21,7 @@ namespace SOLRONIX.Tests
   ""Pipes"": [ { ""Id"": 201, ""Type"": ""Steel"", ""System"": ""PS-100"", ""Start"": [-1000,0,0], ""End"": [-100,0,0], ""Diameter"": 100, ""Parameters"": [ " + Values("COMPONENTTYPE, PIPE; ITEM-DESCRIPTION, Rohr DN100") + @" ] },
              { ""Id"": 202, ""Type"": ""Steel"", ""System"": ""PS-100"", ""Start"": [0,100,0], ""End"": [0,1000,0], ""Diameter"": 100, ""Parameters"": [ " + Values("COMPONENTTYPE, PIPE; ITEM-DESCRIPTION, Rohr DN100") + @",
                  { ""Name"": ""Comments"", ""BuiltIn"": ""ALL_MODEL_INSTANCE_COMMENTS"", ""Storage"": ""String"", ""Value"": ""900"" } ] } ],
-  ""FamilyInstances"": [ { ""Id"": 301, ""Family"": ""Elbow"", ""Type"": ""Standard"", ""System"": ""PS-100"", ""Origin"": [0,0,0], ""Parameters"": [ " + Values("COMPONENTTYPE, ELBOW; SKEY, ELBW; ITEM-DESCRIPTION, Bogen 90 DN100") + @" ] } ]
+  ""FamilyInstances"": [ { ""Id"": 301, ""Family"": ""Elbow"", ""Type"": ""Standard"", ""System"": ""PS-100"", ""Origin"": [0,0,0], ""Parameters"": [ " + Values("COMPONENTTYPE, ELBOW; SKEY, ELBW; ITEM-DESCRIPTION, Bogen 90 DN100; ANGLE, 90") + @" ] } ]
 }";
 
         private static (Document doc, string pcf) Build(string model, params long[] ids)
@@ -66,6 +66,7 @@ ELBOW
     END-POINT 0.0000 100.0000 0.0000 100.0000 
     CENTRE-POINT 0.0000 0.0000 0.0000
     SKEY ELBW
+    ANGLE 90
     ITEM-CODE 2
     DESCRIPTION Bogen 90 DN100
     COMPONENT-ATTRIBUTE97 (Revit Family Name)  Elbow

@@ -117,7 +117,7 @@ namespace SOLRONIX.Tests
         }
 
         [Fact]
-        public void Handler_selects_a_subspool_in_revit_highlights_it_and_resets_the_highlight()
+        public void Choosing_a_subspool_highlights_it_in_the_working_view_and_the_handler_selects_it_and_resets_the_highlight()
         {
             var (doc, vm, handler, ev) = Open(WithSplitPoint);
             WorkingView.DocInfos[WorkingView.GetDocKey(doc)] = new DocumentInformation(doc); // wie App beim Aktivieren der Ansicht
@@ -128,7 +128,7 @@ namespace SOLRONIX.Tests
             Raise(handler, ev, SpoolEditorRevitHandler.Command.AddToSelection, sub.Elements);
             Assert.Equal(new[] { new ElementId(201) }, TestHost.Start().ActiveUIDocument.Selection.GetElementIds());
 
-            Raise(handler, ev, SpoolEditorRevitHandler.Command.SetSelection, sub.Elements);
+            vm.SelectedSpoolElement = sub; // Klick im Baum
             Assert.Equal(new[] { 0, 85, 85, 85 }, new long[] { 201, 202, 203, 501 }.Select(Transparency));
 
             // CloseWindow: leere Auswahl hebt wieder alles hervor
