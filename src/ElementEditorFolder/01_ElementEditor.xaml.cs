@@ -469,6 +469,7 @@ namespace SOLRONIX.ElementEditorFolder
 
         private void HelpButton_Click(object sender, RoutedEventArgs e)
         {
+            OpenOnlineDocumentation.Open();
         }
         /// <summary>
         /// Saves the element's properties to the cache, sets the element values in the handler, and determines the list of elements to process based on the selection level.

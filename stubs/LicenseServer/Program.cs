@@ -79,18 +79,7 @@ Reply Handle(HttpListenerRequest request)
         return new Reply(404, "not_found", "Unknown route.");
 
     string route = path.Substring(basePath.Length).TrimEnd('/');
-    bool known = route is "activate" or "token" or "start-trial" or "get-latest-release" or "download"
-        or "validate" or "deactivate" or "bugreport";
-
-    if (!known)
-        return new Reply(404, "not_found", "Unknown route.");
-
-    if (request.HttpMethod != "POST")
-        return new Reply(405, "method_not_allowed", "Only POST is accepted.");
-
-    byte[]? body = ReadBody(request);
-    if (body == null)
-        return new Reply(413, "payload_too_large", "The request body is too large.");
+    byte[] body = ReadBody(request);
 
     // Bearer routes: the stand-in never issues a token, so no token is valid
     if (route is "validate" or "deactivate")
@@ -203,19 +192,10 @@ static string SafeFileName(string? name)
     return string.IsNullOrWhiteSpace(file) || file == "payload.json" || file.StartsWith('.') ? "log_file.log" : file;
 }
 
-static byte[]? ReadBody(HttpListenerRequest request)
+static byte[] ReadBody(HttpListenerRequest request)
 {
-    const int maxBytes = 25 * 1024 * 1024; // the client sends logs up to 20 MB
     using var buffer = new MemoryStream();
-    byte[] chunk = new byte[81920];
-    int read;
-    while ((read = request.InputStream.Read(chunk, 0, chunk.Length)) > 0)
-    {
-        if (buffer.Length + read > maxBytes)
-            return null;
-        buffer.Write(chunk, 0, read);
-    }
-
+    request.InputStream.CopyTo(buffer);
     return buffer.ToArray();
 }
 

@@ -26,7 +26,7 @@ namespace SOLRONIX.Tests
   ""FamilyInstances"": [
     { ""Id"": 301, ""Family"": ""Elbow"", ""Type"": ""Standard"", ""Origin"": [0,0,3000],
       ""Parameters"": [ { ""Name"": ""Comments"", ""BuiltIn"": ""ALL_MODEL_INSTANCE_COMMENTS"", ""Storage"": ""String"", ""Value"": ""DN [Mark]"" },
-                       { ""Name"": ""Mark"", ""BuiltIn"": ""ALL_MODEL_MARK"", ""Storage"": ""String"", ""Value"": ""100"" } ] },
+                       { ""Name"": ""Mark"", ""Storage"": ""String"", ""Value"": ""100"" } ] },
     { ""Id"": 302, ""Family"": ""Elbow"", ""Type"": ""Standard"", ""Origin"": [0,0,6000] },
     { ""Id"": 303, ""Family"": ""Elbow"", ""Type"": ""Long"", ""Origin"": [0,0,9000] },
     { ""Id"": 304, ""Family"": ""Tee"", ""Type"": ""Standard"", ""Origin"": [0,0,12000] } ]

@@ -118,17 +118,30 @@ namespace SOLRONIX.Tests
         // --- Lizenzabfrage gegen den Stand-in ---
 
         [Fact]
-        public async Task UpdateAsync_with_a_key_is_refused_as_NotFound_and_the_key_is_not_kept()
+        public async Task Activate_trial_and_release_as_the_licence_manager_buttons_call_them_are_refused()
         {
-            LicenseService.LicenseSnapshot snapshot = await LicenseService.UpdateAsync("SLX-TEST-0000-0001");
+            const string key = "SLX-TEST-0000-0001";
+            _server.Requests.Clear();
 
-            Assert.Equal(State.NotFound, snapshot.Status);
-            Assert.Equal("license_not_found", snapshot.ServerCode);
-            Assert.False(LicenseService.IsLicenseActive());
+            LicenseService.LicenseSnapshot activated = await LicenseService.ActivateAsync(key);
+
+            Assert.Equal(State.NotFound, activated.Status);
+            Assert.Equal("license_not_found", activated.ServerCode);
             Assert.False(File.Exists(Path.Combine(LicDir, "temp", "Creds.txt"))); // Klartext-Zugangsdaten wurden übernommen und gelöscht
             Assert.Equal(Globals.RevitLoginUserId, Secrets().TryLoadLicenseKey());
-            Assert.Equal(Globals.RevitLoginUserId, snapshot.LicenseKey);
+
+            LicenseService.LicenseSnapshot trial = await LicenseService.RequestTrialAsync(key, "user@example.com", "Firma");
+
+            Assert.Equal(State.NotFound, trial.Status);
+            Assert.Equal("trial_not_available", trial.ServerCode);
+
+            Secrets().SaveBearerToken("seat-token-" + Guid.NewGuid().ToString("N")); // damit Release den Server fragt
+            LicenseService.LicenseSnapshot released = await LicenseService.ReleaseAsync();
+
+            Assert.Contains(_server.Requests, r => r.Contains("/deactivate -> 401 invalid_token"));
             Assert.Null(Secrets().TryLoadBearerToken());
+            Assert.All(new[] { activated, trial, released }, s => Assert.False(s.IsActive));
+            Assert.False(LicenseService.IsLicenseActive());
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace SOLRONIX.Tests
         private static (Document doc, string pcf) Build(string model, params long[] ids)
         {
             TestHost.Start();
-            TaskDialog.Shown.Clear();
+            TestHost.TakePrinted();
             WorkingView.DocInfos.Clear();
             var doc = TestHost.Open(model).Document;
             SharedParameterManager.CheckAndUpdateParameters(doc);
@@ -110,7 +110,9 @@ ITEM-CODE 2
 
             Assert.Equal("Error: " + i18n.GetString("Error_Message_ComponentType"), doc.GetElement(new ElementId(301)).get_Parameter(ErrorMessageGuid).AsString());
             Assert.Equal("Okay.", doc.GetElement(new ElementId(201)).get_Parameter(ErrorMessageGuid).AsString());
-            Assert.Contains(TaskDialog.Shown, t => t.Contains("Error building components.") && t.Contains("Failed elements:\n\n301"));
+            string shown = TestHost.TakePrinted();
+            Assert.Contains("Error building components.", shown);
+            Assert.Contains("Failed elements:\n\n301", shown);
             Assert.Equal(new[] { new ElementId(301) }, TestHost.Start().ActiveUIDocument.Selection.GetElementIds());
             Assert.DoesNotContain("ELBOW", pcf);
             Assert.DoesNotContain("UNIQUE-COMPONENT-IDENTIFIER 301", pcf);

@@ -17,12 +17,22 @@ namespace SOLRONIX.Tests
         private static UIApplication _uiApp;
         private static UIControlledApplication _uiControlledApp;
         public static Exception StartupFailure { get; private set; }
+        private static readonly StringWriter Printed = new StringWriter();
 
         static TestHost()
         {
             // GetFolderPath answers only with folders that exist
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(DataRoot, "local")).FullName);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(DataRoot, "roaming")).FullName);
+            Console.SetOut(Printed);
+        }
+
+        /// <summary>What the stand-in printed since the last call (task dialogs print themselves), then forgets it.</summary>
+        public static string TakePrinted()
+        {
+            string text = Printed.ToString();
+            Printed.GetStringBuilder().Clear();
+            return text;
         }
 
         /// <summary>Starts the add-in once, as Revit does; WPF is missing here, so the ribbon part of OnStartup stops with its error.</summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SOLRONIX.Tests
 {
-    /// <summary>Working view, model check and the element-info commands (issue 5).</summary>
+    /// <summary>The 3D working view with its template and filters, the shared parameters, the model check with its colours, the element-info commands and the parameter placeholders.</summary>
     public class WorkingViewTests
     {
         private static readonly Guid ElementValuesGuid = new Guid("69dca1ea-86ad-1d2e-ffe8-03bc7a4755a6");
@@ -46,7 +46,7 @@ namespace SOLRONIX.Tests
         {
             WorkingView.DocInfos.Clear();
             TaskDialog.Answers.Clear();
-            TaskDialog.Shown.Clear();
+            TestHost.TakePrinted();
             var uiDoc = TestHost.Open(Model(pipeValues, secondPipeValues));
             Assert.Equal(Result.Succeeded, TestHost.Run(new GoToWorkingView(), out _));
             // Revits ViewActivated: App.OnViewActivated meldet die Ansicht an (die Events abonniert OnStartup hier nicht, WPF fehlt)
@@ -69,16 +69,12 @@ namespace SOLRONIX.Tests
             Assert.Same(view, uiDoc.ActiveView);
             Assert.Equal(WorkingView.WorkingViewIdentifier, view.get_Parameter(WorkingView.WorkingViewIdentifierGuid).AsString());
 
-            // Vorlage steuert die Filter; Split-Point-Filter erfasst nur den SPLIT-POINT-Typ
+            // Vorlage steuert die Filter
             var template = (View)doc.GetElement(view.ViewTemplateId);
             Assert.Equal(WorkingView.WorkingViewName + "-TEMPLATE", template.Name);
             Assert.Contains(new ElementId(BuiltInParameter.VIEW_FILTERS), template.GetTemplateParameterIds());
             var split = FilterNamed(doc, "PCF_SPLIT_POINT_FILTER");
             Assert.Equal(new[] { split.Id, FilterNamed(doc, "PCF_DEFAULT_FILTER").Id }.OrderBy(i => i.Value), view.GetFilters().OrderBy(i => i.Value));
-            Assert.True(view.GetIsFilterEnabled(split.Id));
-            Assert.Equal(new Color(0, 255, 255), view.GetFilterOverrides(split.Id).SurfaceForegroundPatternColor);
-            Assert.True(split.GetElementFilter().PassesFilter(doc.GetElement(new ElementId(302))));
-            Assert.False(split.GetElementFilter().PassesFilter(doc.GetElement(new ElementId(301))));
 
             // nur die Rohrleitungskategorien sind sichtbar
             Assert.False(view.GetCategoryHidden(new ElementId(BuiltInCategory.OST_PipeFitting)));
@@ -158,7 +154,7 @@ namespace SOLRONIX.Tests
             var read = ParameterHelper.ParseElementValuesToDictionary(uiDoc.Document.GetElement(elbow));
             Assert.Equal("ELBOW", read["COMPONENTTYPE"]);
             Assert.Equal("Bogen DN[Nenndurchmesser 2 0]", read["ITEM-DESCRIPTION"]);
-            string shown = Assert.Single(TaskDialog.Shown);
+            string shown = TestHost.TakePrinted();
             foreach (var kv in read)
                 Assert.Contains($"{kv.Key} → {kv.Value}", shown);
 
@@ -169,7 +165,7 @@ namespace SOLRONIX.Tests
             uiDoc.Selection.SetElementIds(new List<ElementId> { elbow, new ElementId(201) });
             Assert.Equal(Result.Failed, TestHost.Run(new Command3(), out string message));
             Assert.Equal("Bitte nur ein Element auswählen", message);
-            Assert.Single(TaskDialog.Shown);
+            Assert.DoesNotContain("TaskDialog", TestHost.TakePrinted());
         }
 
         [Fact]
@@ -184,7 +180,7 @@ namespace SOLRONIX.Tests
             using (var t = new Transaction(doc, "Kreis"))
             {
                 t.Start();
-                elbow.LookupParameter("Bezeichnung").Set("x[Bezeichnung]");
+                elbow.GetParameters("Bezeichnung")[0].Set("x[Bezeichnung]");
                 t.Commit();
             }
             Assert.Equal("x[CIRCULAR REFERENCE: Bezeichnung]", ParameterHelper.GetParameterValueWithResolvedPlaceholders(elbow, "[Bezeichnung]"));

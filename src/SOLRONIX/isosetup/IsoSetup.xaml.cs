@@ -173,5 +173,10 @@ namespace SOLRONIX
             ConfigManager.Iso.Reload(); // Einstellungen aus IsoSettings.json zurücksetzen
             _instance.Close(); // Fenster schließen ohne zu speichern
         }
+
+        private void HelpButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenOnlineDocumentation.Open();
+        }
     }
 }

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
 
         public ElementId(long id) { Value = id; }
-        public ElementId(int id) { Value = id; }
         public ElementId(BuiltInCategory category) { Value = (long)category; }
         public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
 
@@ -74,7 +73,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public Parameter LookupParameter(string name) => GetParameters(name).FirstOrDefault();
 
         public IList<Parameter> GetParameters(string name) =>
             Parameters.Cast<Parameter>().Where(p => p.Definition.Name == name).ToList();
@@ -280,8 +278,6 @@ namespace Autodesk.Revit.DB
     public static class SpecTypeId
     {
         public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-        public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec.aec:number-2.0.0");
-        public static ForgeTypeId Int { get; } = new ForgeTypeId("autodesk.spec:int64-2.0.0");
         public static class String { public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.spec:spec.string-2.0.0"); }
         public static class Boolean { public static ForgeTypeId YesNo { get; } = new ForgeTypeId("autodesk.spec:spec.bool-1.0.0"); }
     }
@@ -289,19 +285,17 @@ namespace Autodesk.Revit.DB
     public static class GroupTypeId
     {
         public static ForgeTypeId Data { get; } = new ForgeTypeId("autodesk.parameter.group:data-1.0.0");
-        public static ForgeTypeId IdentityData { get; } = new ForgeTypeId("autodesk.parameter.group:identityData-1.0.0");
     }
 
     public static class UnitTypeId
     {
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
     }
 
     public static class UnitUtils
     {
         private static double PerFoot(ForgeTypeId unit) =>
-            unit == UnitTypeId.Millimeters ? 304.8 : unit == UnitTypeId.Meters ? 0.3048 : 1.0;
+            unit == UnitTypeId.Millimeters ? 304.8 : 1.0;
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * PerFoot(unitTypeId);
     }
 
@@ -326,13 +320,11 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
-        ALL_MODEL_MARK = -1001203,
         SYMBOL_NAME_PARAM = -1002002,
         RBS_PIPE_DIAMETER_PARAM = -1140228,
         RBS_PIPE_OUTER_DIAMETER = -1140237,
         VIEW_FILTERS = -1006963,
         VIEW_PHASE_FILTER = -1012101,
-        VIEW_DETAIL_LEVEL = -1011004,
     }
 
     public enum ViewDetailLevel { Coarse, Fine }
@@ -351,9 +343,5 @@ namespace Autodesk.Revit.Exceptions
     public class ApplicationException : System.Exception { public ApplicationException(string message) : base(message) { } }
     public class InvalidOperationException : ApplicationException { public InvalidOperationException(string message) : base(message) { } }
     public class ArgumentException : ApplicationException { public ArgumentException(string message) : base(message) { } }
-    public class ModificationOutsideTransactionException : InvalidOperationException
-    {
-        public ModificationOutsideTransactionException() : base("Attempt to modify the model outside of transaction.") { }
-    }
     public class OperationCanceledException : ApplicationException { public OperationCanceledException(string message) : base(message) { } }
 }

@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
         internal void EnsureModifiable()
         {
             if (!IsModifiable)
-                throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException();
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Attempt to modify the model outside of transaction.");
         }
 
         internal ElementId Register(Element element)
@@ -119,9 +119,7 @@ namespace Autodesk.Revit.DB
         private readonly Document _document;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
-        public Transaction(Document document, string name) { _document = document; Name = name; }
-
-        public string Name { get; }
+        public Transaction(Document document, string name) { _document = document; }
         public TransactionStatus GetStatus() => _status;
 
         public TransactionStatus Start()
@@ -169,9 +167,7 @@ namespace Autodesk.Revit.DB
     public class TransactionGroup : IDisposable
     {
         private readonly Document _document;
-        public TransactionGroup(Document document, string name) { _document = document; Name = name; }
-
-        public string Name { get; }
+        public TransactionGroup(Document document, string name) { _document = document; }
 
         public TransactionStatus Start()
         {
@@ -187,7 +183,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class ElementFilter
     {
-        public abstract bool PassesFilter(Element element);
     }
 
     public class FilteredElementCollector : IEnumerable<Element>

@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
     public abstract class Location
     {
         internal Element Owner { get; set; }
-        public abstract bool Rotate(Line axis, double angle);
+        public virtual bool Rotate(Line axis, double angle) => false;
     }
 
     public class LocationPoint : Location
@@ -25,14 +25,6 @@ namespace Autodesk.Revit.DB
     public class LocationCurve : Location
     {
         public Curve Curve { get; set; }
-
-        public override bool Rotate(Line axis, double angle)
-        {
-            Owner.Document.EnsureModifiable();
-            var t = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin);
-            Curve = Line.CreateBound(t.OfPoint(Curve.GetEndPoint(0)), t.OfPoint(Curve.GetEndPoint(1)));
-            return true;
-        }
     }
 
     /// <summary>Connector-Definition eines Familientyps im lokalen Koordinatensystem.</summary>

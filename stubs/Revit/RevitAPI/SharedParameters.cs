@@ -36,16 +36,14 @@ namespace Autodesk.Revit.DB
             switch ((dataType ?? "").ToUpperInvariant())
             {
                 case "YESNO": return SpecTypeId.Boolean.YesNo;
-                case "INTEGER": return SpecTypeId.Int;
-                case "NUMBER": return SpecTypeId.Number;
                 case "LENGTH": return SpecTypeId.Length;
                 default: return SpecTypeId.String.Text;
             }
         }
 
         internal static StorageType StorageTypeOf(ForgeTypeId dataType) =>
-            dataType == SpecTypeId.Boolean.YesNo || dataType == SpecTypeId.Int ? StorageType.Integer
-            : dataType == SpecTypeId.Number || dataType == SpecTypeId.Length ? StorageType.Double
+            dataType == SpecTypeId.Boolean.YesNo ? StorageType.Integer
+            : dataType == SpecTypeId.Length ? StorageType.Double
             : StorageType.String;
     }
 

@@ -61,7 +61,7 @@ namespace Autodesk.Revit.DB
 
         internal static readonly ElementId[] TemplateParameterIds =
         {
-            new ElementId(BuiltInParameter.VIEW_FILTERS), new ElementId(BuiltInParameter.VIEW_DETAIL_LEVEL), new ElementId(BuiltInParameter.VIEW_PHASE_FILTER),
+            new ElementId(BuiltInParameter.VIEW_FILTERS), new ElementId(BuiltInParameter.VIEW_PHASE_FILTER),
         };
 
         internal View(Document document, string name) : base(document)
@@ -129,9 +129,7 @@ namespace Autodesk.Revit.DB
         }
         public void RemoveFilter(ElementId filterId) { Document.EnsureModifiable(); FilterOwner.Filters.Remove(filterId); }
         public void SetFilterOverrides(ElementId filterId, OverrideGraphicSettings settings) { Document.EnsureModifiable(); FilterSettings(filterId).Overrides = new OverrideGraphicSettings(settings); }
-        public OverrideGraphicSettings GetFilterOverrides(ElementId filterId) => new OverrideGraphicSettings(FilterSettings(filterId).Overrides);
         public void SetIsFilterEnabled(ElementId filterId, bool enable) { Document.EnsureModifiable(); FilterSettings(filterId).Enabled = enable; }
-        public bool GetIsFilterEnabled(ElementId filterId) => FilterSettings(filterId).Enabled;
 
         public bool CanCategoryBeHidden(ElementId categoryId) => Category.GetCategory(Document, categoryId) != null;
         public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
@@ -197,15 +195,6 @@ namespace Autodesk.Revit.DB
     {
         protected FilterRule(ElementId parameterId) { ParameterId = parameterId; }
         public ElementId ParameterId { get; }
-        internal abstract bool Passes(Parameter parameter);
-
-        public bool ElementPasses(Element element)
-        {
-            Parameter p = ParameterId.Value < 0
-                ? element.get_Parameter((BuiltInParameter)ParameterId.Value)
-                : element.Document.GetElement(ParameterId) is SharedParameterElement sp ? element.get_Parameter(sp.GuidValue) : null;
-            return Passes(p);
-        }
     }
 
     /// <summary>Regel über einen Parameterwert: Equals, NotEquals oder HasValue.</summary>
@@ -214,12 +203,6 @@ namespace Autodesk.Revit.DB
         public ValueFilterRule(ElementId parameterId, string kind, object value) : base(parameterId) { Kind = kind; Value = value; }
         public string Kind { get; }
         public object Value { get; }
-
-        private bool IsEqual(Parameter p) => Value is string s
-            ? string.Equals(p.StorageType == StorageType.String ? p.AsString() : p.AsValueString(), s, StringComparison.OrdinalIgnoreCase)
-            : p.HasValue && p.AsInteger() == Convert.ToInt32(Value);
-
-        internal override bool Passes(Parameter p) => p != null && (Kind == "HasValue" ? p.HasValue : Kind == "Equals" ? IsEqual(p) : !IsEqual(p));
     }
 
     public static class ParameterFilterRuleFactory
@@ -235,7 +218,6 @@ namespace Autodesk.Revit.DB
         public ElementParameterFilter(FilterRule rule) { _rules = new List<FilterRule> { rule }; }
         public ElementParameterFilter(IList<FilterRule> rules) { _rules = rules.ToList(); }
         public IList<FilterRule> GetRules() => _rules.ToList();
-        public override bool PassesFilter(Element element) => _rules.All(r => r.ElementPasses(element));
     }
 
     public class ParameterFilterElement : Element

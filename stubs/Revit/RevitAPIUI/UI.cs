@@ -145,9 +145,6 @@ namespace Autodesk.Revit.UI
         /// <summary>Antworten, die der Host oder ein Test vorgibt.</summary>
         public static Queue<TaskDialogResult> Answers { get; } = new Queue<TaskDialogResult>();
 
-        /// <summary>Jeder gezeigte Dialog (Titel, Anweisung, Inhalt), zum Nachlesen.</summary>
-        public static List<string> Shown { get; } = new List<string>();
-
         public TaskDialog(string title) { Title = title; }
 
         public string Title { get; set; }
@@ -165,7 +162,6 @@ namespace Autodesk.Revit.UI
         {
             string text = $"TaskDialog '{Title}': {MainInstruction}" + (string.IsNullOrEmpty(MainContent) ? "" : $" | {MainContent}")
                 + (_links.Count > 0 ? " | " + string.Join(" ", _links) : "") + (string.IsNullOrEmpty(FooterText) ? "" : $" | {FooterText}");
-            Shown.Add(text);
             var answer = Answers.Count > 0 ? Answers.Dequeue() : TaskDialogResult.Cancel;
             Console.WriteLine($"{text} -> {answer}");
             return answer;
@@ -180,7 +176,6 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted }
 
     /// <summary>Raise ruft den Handler mit der laufenden UIApplication auf, wie Revit es im Leerlauf tut.</summary>
     public class ExternalEvent
@@ -190,66 +185,44 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
 
-        public ExternalEventRequest Raise()
-        {
-            _handler.Execute(UIApplication.Running);
-            return ExternalEventRequest.Accepted;
-        }
+        public void Raise() => _handler.Execute(UIApplication.Running);
     }
 
     public abstract class RibbonItemData
     {
-        protected RibbonItemData(string name) { Name = name; }
-        public string Name { get; }
         public string ToolTip { get; set; } = "";
         public string LongDescription { get; set; } = "";
     }
 
     public abstract class ButtonData : RibbonItemData
     {
-        protected ButtonData(string name, string text) : base(name) { Text = text; }
-        public string Text { get; set; }
         public System.Windows.Media.ImageSource Image { get; set; }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
     }
 
     public class PushButtonData : ButtonData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
-        {
-            AssemblyName = assemblyName;
-            ClassName = className;
-        }
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
+        public PushButtonData(string name, string text, string assemblyName, string className) { }
     }
 
     public class SplitButtonData : ButtonData
     {
-        public SplitButtonData(string name, string text) : base(name, text) { }
+        public SplitButtonData(string name, string text) { }
     }
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(string name, string text) { Name = name; ItemText = text; }
-        public string Name { get; }
-        public string ItemText { get; set; }
         public bool Enabled { get; set; } = true;
-        public string ToolTip { get; set; } = "";
     }
 
     public class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData data) : base(data.Name, data.Text) { ClassName = data.ClassName; AssemblyName = data.AssemblyName; ToolTip = data.ToolTip; }
-        public string ClassName { get; }
-        public string AssemblyName { get; }
     }
 
     public class SplitButton : RibbonItem
     {
-        internal SplitButton(SplitButtonData data) : base(data.Name, data.Text) { }
         public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-        public PushButton AddPushButton(PushButtonData data) => new PushButton(data);
+        public PushButton AddPushButton(PushButtonData data) => new PushButton();
     }
 
     public class RibbonPanel
@@ -262,8 +235,8 @@ namespace Autodesk.Revit.UI
         {
             RibbonItem item = itemData switch
             {
-                PushButtonData p => new PushButton(p),
-                SplitButtonData s => new SplitButton(s),
+                PushButtonData => new PushButton(),
+                SplitButtonData => new SplitButton(),
                 _ => throw new Autodesk.Revit.Exceptions.ArgumentException("Unsupported item data."),
             };
             return item;

@@ -466,6 +466,7 @@ namespace SOLRONIX
 
         private void HelpButton_Click(object sender, RoutedEventArgs e)
         {
+            OpenOnlineDocumentation.Open();
         }
 
         private void LoadStrings()

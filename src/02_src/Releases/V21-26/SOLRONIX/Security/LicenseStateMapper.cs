@@ -6,7 +6,7 @@ namespace Security
     /// </summary>
     internal static class LicenseStateMapper
     {
-        // Codes der Ablehnungen (Server und Stand-in)
+        // Codes der Ablehnungen des Lizenzservers
         private const string CODE_LICENSE_NOT_FOUND = "license_not_found";
         private const string CODE_LICENSE_EXPIRED = "license_expired";
         private const string CODE_LICENSE_INACTIVE = "license_inactive";
