@@ -73,7 +73,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-
         public IList<Parameter> GetParameters(string name) =>
             Parameters.Cast<Parameter>().Where(p => p.Definition.Name == name).ToList();
 

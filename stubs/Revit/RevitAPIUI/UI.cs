@@ -176,7 +176,6 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-
     /// <summary>Raise ruft den Handler mit der laufenden UIApplication auf, wie Revit es im Leerlauf tut.</summary>
     public class ExternalEvent
     {
