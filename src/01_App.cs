@@ -371,12 +371,12 @@ namespace SOLRONIX
 
                     if (path.EndsWith(".ico", StringComparison.OrdinalIgnoreCase))
                     {
-                        var decoder = new IconBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                        var decoder = new IconBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                         return decoder.Frames.Count > 0 ? decoder.Frames[0] : null;
                     }
                     else
                     {
-                        var decoder = new PngBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                        var decoder = new PngBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                         return decoder.Frames.Count > 0 ? decoder.Frames[0] : null;
                     }
                 }

@@ -351,7 +351,7 @@ namespace SOLRONIX
             Document doc = view.Document;
             var RvtLinks = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_RvtLinks)
-                .OfClass(typeof(RevitLinkType))
+                .OfClass(typeof(RevitLinkInstance))
                 .ToElementIds();
 
             if (!RvtLinks.Any())
@@ -408,7 +408,7 @@ namespace SOLRONIX
         {
             var selectedIds = elements.Select(e => e.Id).ToList();
 
-            ToggleFilter(doc, doc.ActiveView, filter, true);
+            ToggleFilter(doc, view, filter, true);
 
             if (!filterGuids.ContainsKey(filter))
                 return;
@@ -729,7 +729,7 @@ namespace SOLRONIX
                 if (!filterGuids.ContainsKey(filter))
                     return ElementId.InvalidElementId;
 
-                ElementId parameterId = ParameterHelper.GetSharedParameterElementFromGuid(doc, filterGuids[filter].Item1).Id;
+                ElementId parameterId = ParameterHelper.GetSharedParameterElementFromGuid(doc, filterGuids[filter].Item1)?.Id;
                 if (parameterId == null)
                 {
                     Logger.Write($"Parameter mit GUID {filterGuids[filter]} wurde nicht gefunden.", LogLevel.Error);

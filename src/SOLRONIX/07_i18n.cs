@@ -130,7 +130,7 @@ namespace SOLRONIX
             // Versuche den String in der geladenen Sprache zu finden
             if (_currentTranslationCache.TryGetValue(key, out string raw) && !string.IsNullOrEmpty(raw))
             {
-                raw = Regex.Unescape(raw);
+                try { raw = Regex.Unescape(raw); } catch (ArgumentException) { } // unbekannte Escape-Folge (z. B. Windows-Pfad): Text bleibt wie er ist
 
                 return FormatStringSafely(raw, args);
             }
@@ -138,7 +138,7 @@ namespace SOLRONIX
             // Fallback auf Englisch falls String in aktueller Sprache nicht gefunden wird
             else if (_translations["English_USA"].TryGetValue(key, out raw) && !string.IsNullOrEmpty(raw))
             {
-                raw = Regex.Unescape(raw);
+                try { raw = Regex.Unescape(raw); } catch (ArgumentException) { } // unbekannte Escape-Folge: Text bleibt wie er ist
                 return FormatStringSafely(raw, args);
             }
 
@@ -193,7 +193,7 @@ namespace SOLRONIX
         /// </summary>
         private static HashSet<int> GetUniquePlaceholderIndexes(string format)
         {
-            var matches = Regex.Matches(format, @"{(\d+)}");
+            var matches = Regex.Matches(format, @"{(\d+)[^}]*}"); // auch {0:N2} und {0,5}
             var unique = new HashSet<int>();
 
             foreach (Match m in matches)

@@ -61,46 +61,52 @@ namespace SOLRONIX
 
             string priorSPFilePath = app.SharedParametersFilename;
             app.SharedParametersFilename = tempSPFilePath;
-
-            DefinitionFile spFile = app.OpenSharedParameterFile();
-            if (spFile == null) return;
-
-            DefinitionGroup group = spFile.Groups.get_Item("ISO_PARAMETERS");
-            if (group == null) return;
-
-            using (Transaction t = new Transaction(doc, "SOLRONIX - Add Missing Parameters"))
+            try
             {
-                t.Start();
+                DefinitionFile spFile = app.OpenSharedParameterFile();
+                if (spFile == null) return;
 
-                BindingMap map = doc.ParameterBindings;
-                int count = 0;
+                DefinitionGroup group = spFile.Groups.get_Item("ISO_PARAMETERS");
+                if (group == null) return;
 
-                foreach (var spDef in missingParameters)
+                using (Transaction t = new Transaction(doc, "SOLRONIX - Add Missing Parameters"))
                 {
-                    ExternalDefinition def = group.Definitions.OfType<ExternalDefinition>()
-                                                .FirstOrDefault(d => d.Name == spDef.Name);
-                    if (def != null)
+                    t.Start();
+
+                    BindingMap map = doc.ParameterBindings;
+                    int count = 0;
+
+                    foreach (var spDef in missingParameters)
                     {
-                        CategorySet catSet = GetCategorySet(doc, spDef.BuiltInCategoryIds);
-
-                        Binding binding = spDef.IsTypeParameter
-                                        ? (Binding)app.Create.NewTypeBinding(catSet)
-                                        : app.Create.NewInstanceBinding(catSet);
-
-                        if (binding != null && map.Insert(def, binding, ParameterApiCompat.GetTargetGroup(spDef)))
+                        ExternalDefinition def = group.Definitions.OfType<ExternalDefinition>()
+                                                    .FirstOrDefault(d => d.Name == spDef.Name);
+                        if (def != null)
                         {
-                            count++;
+                            CategorySet catSet = GetCategorySet(doc, spDef.BuiltInCategoryIds);
+
+                            Binding binding = spDef.IsTypeParameter
+                                            ? (Binding)app.Create.NewTypeBinding(catSet)
+                                            : app.Create.NewInstanceBinding(catSet);
+
+                            if (binding != null && map.Insert(def, binding, ParameterApiCompat.GetTargetGroup(spDef)))
+                            {
+                                count++;
+                            }
                         }
                     }
+
+                    var NumText = (missingParameters.Count() == count) ? LogLevel.Info : LogLevel.Warning; ;
+
+                    Logger.Write($"{count}/{missingParameters.Count()} fehldende Parameter hinzugefügt", NumText);
+                    t.Commit();
                 }
-
-                var NumText = (missingParameters.Count() == count) ? LogLevel.Info : LogLevel.Warning; ;
-
-                Logger.Write($"{count}/{missingParameters.Count()} fehldende Parameter hinzugefügt", NumText);
-                t.Commit();
             }
-            app.SharedParametersFilename = priorSPFilePath;
-            FileManager.Instance.DeleteFile(tempSPFilePath);
+            finally
+            {
+                // auch bei Abbruch oder Fehler: Einstellung zurück, temporäre Datei weg
+                app.SharedParametersFilename = priorSPFilePath;
+                FileManager.Instance.DeleteFile(tempSPFilePath);
+            }
         }
 
         private static void CheckAndFixParameter(Document doc, SharedParameterDefinition spDef)

@@ -393,6 +393,7 @@ namespace SOLRONIX
             catch (Exception ex)
             {
                 Logger.Write(ex, LogLevel.Error);
+                return; // zurückgerollt: nichts geschrieben
             }
 
             Logger.Write("Fehlermeldungen in die Elemente geschrieben.", LogLevel.Info);
@@ -478,8 +479,9 @@ namespace SOLRONIX
 
                 return success;
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Write(ex, LogLevel.Error);
                 if (t && transaction != null)
                 {
                     transaction.RollBack();

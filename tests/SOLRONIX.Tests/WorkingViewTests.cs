@@ -11,7 +11,7 @@ namespace SOLRONIX.Tests
         private static readonly Guid CheckResultGuid = new Guid("693b12cd-8ebe-2dc3-a269-3a7046ce6ea1");
 
         // Rohr 201 -> Bogen 301 -> Rohr 202 -> SPLIT-POINT 302, Generisches Modell 303 (keine Rohrleitungskategorie).
-        // Die Rohre tragen die gegebenen Element-Werte, der Bogen trägt nichts.
+        // Die Rohre tragen die gegebenen Element-Werte, der Bogen trägt nichts. Dazu ein Revit-Link 401.
         private static string Model(string pipeValues = "", string secondPipeValues = "") => $$"""
         {
           "SharedParameters": [ { "Guid": "{{ElementValuesGuid}}", "Name": "PCF_ElementValues", "DataType": "TEXT", "Binding": "Instance",
@@ -25,6 +25,7 @@ namespace SOLRONIX.Tests
           ],
           "PipeTypes": [ { "Name": "Steel" } ],
           "Systems": [ { "Id": 100, "Name": "PS-100" } ],
+          "Links": [ { "Id": 401, "Name": "Nachbar.rvt" } ],
           "Pipes": [
             { "Id": 201, "Type": "Steel", "System": "PS-100", "Start": [-1000,0,0], "End": [0,0,0], "Diameter": 100,
               "Parameters": [ { "Name": "PCF_ElementValues", "Guid": "{{ElementValuesGuid}}", "Storage": "String", "Value": "{{pipeValues}}" },
@@ -79,6 +80,7 @@ namespace SOLRONIX.Tests
             // nur die Rohrleitungskategorien sind sichtbar
             Assert.False(view.GetCategoryHidden(new ElementId(BuiltInCategory.OST_PipeFitting)));
             Assert.True(view.GetCategoryHidden(new ElementId(BuiltInCategory.OST_GenericModel)));
+            Assert.True(doc.GetElement(new ElementId(401)).IsHidden(view));
 
             // wieder aufrufen: über DocInfos, dann ohne DocInfos über den Kennungsparameter – nie eine zweite Ansicht
             var other = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().First(v => v.Name == "{3D}");

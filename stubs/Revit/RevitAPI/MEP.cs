@@ -309,9 +309,20 @@ namespace Autodesk.Revit.DB
 {
     public class RevitLinkType : ElementType
     {
-        internal RevitLinkType(Document document) : base(document)
+        internal RevitLinkType(Document document, string name) : base(document)
         {
             Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_RvtLinks);
+            SetNameInternal(name);
+        }
+    }
+
+    /// <summary>Ein platzierter Revit-Link; ausblenden lässt sich nur dieser, nicht sein Typ.</summary>
+    public class RevitLinkInstance : Element
+    {
+        internal RevitLinkInstance(Document document, RevitLinkType type) : base(document)
+        {
+            Category = type.Category;
+            TypeId = type.Id;
         }
     }
 }

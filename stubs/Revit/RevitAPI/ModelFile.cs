@@ -54,6 +54,9 @@ namespace Autodesk.Revit.DB
             foreach (var s in Arr(root, "Systems"))
                 Keep(s, new PipingSystem(doc, Str(s, "Name")));
 
+            foreach (var l in Arr(root, "Links"))
+                Keep(l, new RevitLinkInstance(doc, new RevitLinkType(doc, Str(l, "Name"))));
+
             ElementId SystemId(JsonNode n) => Str(n, "System") is string name
                 ? new FilteredElementCollector(doc).OfClass(typeof(MEPSystem)).FirstOrDefault(s => s.Name == name)?.Id ?? ElementId.InvalidElementId
                 : ElementId.InvalidElementId;
@@ -173,6 +176,7 @@ namespace Autodesk.Revit.DB
 
             root["PipeTypes"] = new JsonArray(Of<PipeType>(doc).Select(p => { var o = Base(p); o["Name"] = p.Name; return (JsonNode)o; }).ToArray());
             root["Systems"] = new JsonArray(Of<PipingSystem>(doc).Select(s => { var o = Base(s); o["Name"] = s.Name; return (JsonNode)o; }).ToArray());
+            root["Links"] = new JsonArray(Of<RevitLinkInstance>(doc).Select(l => { var o = Base(l); o["Name"] = doc.GetElement(l.GetTypeId()).Name; return (JsonNode)o; }).ToArray());
             root["Pipes"] = new JsonArray(Of<Pipe>(doc).Select(p =>
             {
                 var o = Base(p);

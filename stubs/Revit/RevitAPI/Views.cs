@@ -144,7 +144,14 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             ElementOverrides.TryGetValue(elementId, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
 
-        public void HideElements(ICollection<ElementId> elementIds) { Document.EnsureModifiable(); foreach (var id in elementIds) HiddenElements.Add(id); }
+        public void HideElements(ICollection<ElementId> elementIds)
+        {
+            Document.EnsureModifiable();
+            // Typen (z. B. RevitLinkType) lassen sich in keiner Ansicht ausblenden
+            if (elementIds.Any(id => Document.GetElement(id) is ElementType))
+                throw new ArgumentException("One or more of the elements cannot be hidden in the view.", nameof(elementIds));
+            foreach (var id in elementIds) HiddenElements.Add(id);
+        }
         internal bool IsElementHidden(ElementId id) => HiddenElements.Contains(id);
 
         public View CreateViewTemplate()
