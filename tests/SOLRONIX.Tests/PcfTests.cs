@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SOLRONIX.Tests
@@ -39,7 +40,7 @@ namespace SOLRONIX.Tests
         [Fact]
         public void BuildPCF_writes_two_pipes_and_elbow_with_cut_length_in_its_pipe_block()
         {
-            var (_, pcf) = Build(PipesAndElbow, 201, 301, 202);
+            var (doc, pcf) = Build(PipesAndElbow, 201, 301, 202);
 
             // END-POINT-Zeilen enden mit einem Leerzeichen (leerer Endtyp); Schweißnähte nur am Bogen (SKEY ..BW -> WeldSkey WW)
             const string expected = @"ISOGEN-FILES         ISOGEN.FLS
@@ -100,6 +101,9 @@ ITEM-CODE 2
     DESCRIPTION Bogen 90 DN100
 ";
             Assert.Equal(expected.Replace("\r\n", "\n"), pcf);
+
+            // die Datei lässt sich nicht schreiben (der Pfad ist ein Ordner): kein Okay
+            Assert.Equal(PCF_Builder.ParsingErrorType.Error, PCF_Builder.BuildPCF(new List<Element> { doc.GetElement(new ElementId(201)) }, TestHost.DataRoot));
         }
 
         [Fact]
@@ -115,6 +119,11 @@ ITEM-CODE 2
             Assert.Contains("Failed elements:\n\n301", shown);
             Assert.Equal(new[] { new ElementId(301) }, TestHost.Start().ActiveUIDocument.Selection.GetElementIds());
             Assert.DoesNotContain("ELBOW", pcf);
+            Assert.DoesNotContain("UNIQUE-COMPONENT-IDENTIFIER 301", pcf);
+
+            // ein Bogen ohne Connectoren fällt nicht still heraus, er bekommt seinen Fehler
+            (doc, pcf) = Build(Regex.Replace(PipesAndElbow, @"""Connectors"": \[.*?\} \]", @"""Connectors"": []", RegexOptions.Singleline), 201, 301, 202);
+            Assert.Equal("Error: " + i18n.GetString("Error_Message_Connectoren"), doc.GetElement(new ElementId(301)).get_Parameter(ErrorMessageGuid).AsString());
             Assert.DoesNotContain("UNIQUE-COMPONENT-IDENTIFIER 301", pcf);
         }
 

@@ -170,6 +170,7 @@ namespace SOLRONIX
                         Globals.LastSelectedPcfExportPath = path;
                         return ParsingErrorType.Okay;
                     }
+                    return ParsingErrorType.Error; // Datei konnte nicht geschrieben werden
                 }
             }
             catch (Exception ex)
@@ -189,7 +190,7 @@ namespace SOLRONIX
                 }
             }
 
-            return ParsingErrorType.Okay;
+            return ParsingErrorType.Error; // keine Datei geschrieben (Dialog abgebrochen oder wegen Fehlern übersprungen)
         }
 
         // Hier wird alles auf Anfang zurückgesetzt
@@ -579,7 +580,8 @@ namespace SOLRONIX
             }
             catch (Exception ex)
             {
-                Logger.Write(ex, LogLevel.Info);
+                Logger.Write(ex, LogLevel.Error);
+                parsingResults.Add(new ParsingResult(ParsingErrorType.Error, element, ex.Message));
             }
             return parsingResults;
         }
@@ -709,6 +711,8 @@ namespace SOLRONIX
 
             var t = GetConnectorSet(element);
             var connectors = t?.Cast<Connector>().ToList();
+            if (connectors == null)
+                return parsingResults;
 
             foreach (var conn in connectors)
             {
@@ -936,7 +940,9 @@ namespace SOLRONIX
             var t = GetConnectorSet(element)?.Cast<Connector>().ToList();
             List<Connector> connectors = t;
 
-            if (connectors.Count < anzahlBranchPoints)
+            if (connectors == null)
+                parsingResults.Add(new ParsingResult(ParsingErrorType.Error, element, i18n.GetString("Error_Message_Connectoren")));
+            else if (connectors.Count < anzahlBranchPoints)
                 parsingResults.Add(new ParsingResult(ParsingErrorType.Error, element, i18n.GetString("Error_Message_BranchPoints")));
 
             LocationPoint mepLocation = null;

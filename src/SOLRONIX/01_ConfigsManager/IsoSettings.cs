@@ -38,7 +38,7 @@ namespace SOLRONIX
                 if (_isoOutputFolder != value)
                 {
                     _isoOutputFolder = value;
-                    PcfOutputFolder = Path.Combine(value, "pcf");
+                    PcfOutputFolder = Path.Combine(IsoOutputFolder, "pcf"); // leer: Standardordner
                     OnPropertyChanged(nameof(IsoOutputFolder));
                 }
             }

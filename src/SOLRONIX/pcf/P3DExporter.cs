@@ -61,8 +61,10 @@ namespace SOLRONIX
 
                     process.Start();
 
+                    // Fehlerausgabe parallel lesen, sonst blockieren sich beide Prozesse bei vollem Puffer
+                    var errorTask = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    string error = errorTask.Result;
                     process.WaitForExit();
 
                     if (!string.IsNullOrEmpty(error))
@@ -73,6 +75,8 @@ namespace SOLRONIX
 
                         else if (spool is SubSpoolElement ssp)
                             ssp.ExportStatus = ExportStatus.Error;
+
+                        return false;
                     }
 
                     else

@@ -322,7 +322,13 @@ namespace SOLRONIX
             if (dlg.GetResult(out var resultItem) == 0)
             {
 
-                resultItem.GetDisplayName(SIGDN.SIGDN_FILESYSPATH, out string? path);
+                int hrName = resultItem.GetDisplayName(SIGDN.SIGDN_FILESYSPATH, out string? path);
+
+                if (hrName != 0 && throwOnError)
+                    Marshal.ThrowExceptionForHR(hrName);
+
+                if (hrName != 0) return null;   // no file-system path (device, virtual folder)
+
                 SelectedFilePath = path;
                 return true;
             }
@@ -384,7 +390,8 @@ namespace SOLRONIX
 
             if (hr != 0 || dlg.GetResult(out var resultItem) != 0) return null;
 
-            resultItem.GetDisplayName(SIGDN.SIGDN_FILESYSPATH, out string? path);
+            if (resultItem.GetDisplayName(SIGDN.SIGDN_FILESYSPATH, out string? path) != 0) return null; // no file-system path
+
             picker.ResultPath = path;
             return true;
         }
