@@ -166,6 +166,8 @@ namespace SOLRONIX.ElementEditorFolder
                 _componentType = value;
                 OnPropertyChanged(nameof(ComponentType));
                 SKey = null;
+                if (supplementaryAttributes != null) foreach (ConfigurationManager.SupplementaryAttribute p in supplementaryAttributes) p.Validator.PropertyChanged -=
+                        Validator_PropertyChanged;
                 supplementaryAttributes = null;
                 IsEquipment = false;
                 TypeEnabled = true;
@@ -181,6 +183,7 @@ namespace SOLRONIX.ElementEditorFolder
                 if (_componentType.PossibleSKeys.Count == 1) SKey = _componentType.PossibleSKeys.First();
                 foreach (ConfigurationManager.SupplementaryAttribute p in supplementaryAttributes) p.Validator.PropertyChanged +=
                         Validator_PropertyChanged;
+                UpdateCanExecute(); // Attribute sind jetzt zugewiesen
                 BuildParameters();
                 if (ComponentTypeString == "EQUIPMENT")
                 {

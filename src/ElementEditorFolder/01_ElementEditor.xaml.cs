@@ -73,7 +73,7 @@ namespace SOLRONIX.ElementEditorFolder
 
             if (savedValues != null)
                 ReadDictionaryToModel(savedValues);
-            _elementEvent = ExternalEvent.Create(_elementHandler);
+            _elementEvent ??= ExternalEvent.Create(_elementHandler); // ein Event für den statischen Handler
 
             AutoFillButton.IsEnabled = false;
 
@@ -237,7 +237,7 @@ namespace SOLRONIX.ElementEditorFolder
                     string skeyname = dictionary["SKEY"];
                     _viewModel.SKey = _viewModel.ComponentType.PossibleSKeys.FirstOrDefault(sKey => sKey.Key == skeyname);
 
-                    if (_viewModel.SKey == null)
+                    if (_viewModel.SKey == null && skeyname.Length >= 2) // Platzhalter-SKEY: zwei Zeichen + Endtyp
                     {
                         var skey = dictionary["SKEY"];
 
@@ -427,12 +427,14 @@ namespace SOLRONIX.ElementEditorFolder
 
         private void ChooseButtonComponentType_Click(object sender, RoutedEventArgs e)
         {
+            if (_viewModel == null) return; // noch kein Element gewählt
             ChooseWindow chooseForm = new ChooseWindow(_viewModel.AvailableComponentTypes.Select(componentType => componentType.Name).ToArray(), _viewModel);
             chooseForm.ShowDialog();
         }
 
         private void ChooseButtonSKey_Click(object sender, RoutedEventArgs e)
         {
+            if (_viewModel?.ComponentType == null) return; // noch kein Element oder Komponententyp gewählt
             ChooseWindow chooseForm = new ChooseWindow(_viewModel.ComponentType.PossibleSKeys.Select(skey => skey.Key).ToArray(), _viewModel);
             chooseForm.ShowDialog();
         }
@@ -447,6 +449,7 @@ namespace SOLRONIX.ElementEditorFolder
             catch (Exception ex)
             {
                 Logger.Write(ex, LogLevel.Error, "OkayButton_Click", "Z:\\09_Softwareentwicklung\\Addins\\001 PCF Exporter\\01_src\\V21-26\\SOLRONIX\\elementeditorfolder\\01_ElementEditor.xaml.cs");
+                WorkingView.CreateTaskDialogWithResult(PCF_Builder.ParsingErrorType.Error); // Werte wurden nicht übernommen
             }
         }
 
@@ -464,6 +467,7 @@ namespace SOLRONIX.ElementEditorFolder
             catch (Exception ex)
             {
                 Logger.Write(ex, LogLevel.Error, "ApplyButton_Click", "Z:\\09_Softwareentwicklung\\Addins\\001 PCF Exporter\\01_src\\V21-26\\SOLRONIX\\elementeditorfolder\\01_ElementEditor.xaml.cs");
+                WorkingView.CreateTaskDialogWithResult(PCF_Builder.ParsingErrorType.Error); // Werte wurden nicht übernommen
             }
         }
 

@@ -216,9 +216,10 @@ namespace SOLRONIX
                     var parts = entry.Split(',');
                     if (parts.Length < 3) continue;
 
+                    // Name vorne, Flag hinten; der Wert dazwischen darf Kommas enthalten (z. B. Dezimalkomma)
                     var param = parts[0].Trim();
-                    var value = parts[1].Trim();
-                    bool editable = parts[2].Trim() == "1";
+                    var value = string.Join(",", parts.Skip(1).Take(parts.Length - 2)).Trim();
+                    bool editable = parts[^1].Trim() == "1";
 
                     list.Add(new ParameterItem
                     {

@@ -160,6 +160,25 @@ namespace SOLRONIX.Tests
                 Assert.Equal(type.PossibleSKeys.Count, type.PossibleSKeys.Select(s => s.Name).Distinct().Count());
                 Assert.All(type.SupplementaryAttributes, n => Assert.Contains(ConfigurationManager.SupplementaryAttributes, a => a.Name == n));
             }
+
+            // in der Benutzerdatei fehlen einem Typ die Attributlisten: leer, wie PCF_Builder und Elementeditor sie lesen
+            string path = Path.Combine(Globals.AddinBaseDirectory, Globals.VersionNumber, "configs", "Source.json");
+            string before = File.ReadAllText(path);
+            try
+            {
+                var edited = JObject.Parse(before);
+                foreach (string list in new[] { "MandatoryAttributes", "SupplementaryAttributes" }) ((JObject)edited["ComponentTypes"][0]).Remove(list);
+                File.WriteAllText(path, edited.ToString());
+                ConfigurationManager.DeserializeAll();
+                var pipe = ConfigurationManager.ComponentTypes[0];
+                Assert.DoesNotContain("CENTRE-POINT", pipe.MandatoryAttributes);
+                Assert.DoesNotContain(ConfigurationManager.SupplementaryAttributes, a => pipe.SupplementaryAttributes.Contains(a.Name));
+            }
+            finally
+            {
+                File.WriteAllText(path, before);
+                ConfigurationManager.DeserializeAll();
+            }
         }
     }
 }

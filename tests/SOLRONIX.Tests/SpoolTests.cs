@@ -76,6 +76,7 @@ namespace SOLRONIX.Tests
             Assert.Equal("PS-100", ps.Parameters.Single(p => p.Parameter == "PIPELINE-REFERENCE").Value); // ohne Wert: Systemname
             ps.Parameters.Single(p => p.Parameter == "PIPELINE-REFERENCE").Value = "L-100";
             ps.Parameters.Single(p => p.Parameter == "PIPING-SPEC").Value = "CS150";
+            ps.Parameters.Single(p => p.Parameter == "DESIGN-PRESSURE").Value = "1,5 bar"; // Dezimalkomma
             ps.Parameters.Single(p => p.Parameter == "REVISION").IsEditable = false;
             var written = ps.Parameters.Select(p => (p.Parameter, p.Value, p.IsEditable)).ToList();
 

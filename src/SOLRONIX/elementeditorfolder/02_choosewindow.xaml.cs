@@ -49,6 +49,7 @@ namespace SOLRONIX.ElementEditorFolder
 
         private void OnSelectionChanged(object sender, SelectionChangedEventArgs selectionChangedEventArgs)
         {
+            if (selectionChangedEventArgs.AddedItems.Count == 0) return; // Auswahl nur aufgehoben (z. B. durch die Suche)
             KeyValuePair<string, CroppedBitmap> selectedOption = (KeyValuePair<string, CroppedBitmap>)selectionChangedEventArgs.AddedItems[0];
             SelectedKey = selectedOption.Key;
             selectionChangedEventArgs.AddedItems.Clear();

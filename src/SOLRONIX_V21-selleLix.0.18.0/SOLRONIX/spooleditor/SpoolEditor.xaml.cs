@@ -118,7 +118,7 @@ namespace SOLRONIX
             ReloadSpools.IsEnabled = true;
             PickElement.IsEnabled = true;
 
-            _spoolEvent = Autodesk.Revit.UI.ExternalEvent.Create(_spoolHandler);
+            _spoolEvent ??= Autodesk.Revit.UI.ExternalEvent.Create(_spoolHandler); // ein Event für den statischen Handler
 
             var vm = new SpoolViewModel(_uiapp, _spoolHandler, _spoolEvent, this);
             this.DataContext = vm;
@@ -297,7 +297,7 @@ namespace SOLRONIX
                     this.Height = Globals.SpoolEditorWindowHeight;
                 }
 
-                if (Globals.SpoolEditorWindowTop != 0 && Globals.SpoolEditorWindowLeft != 0)
+                if (Globals.SpoolEditorWindowWidth > 0) // Position wurde beim Schließen mit der Größe gespeichert, auch 0 am Bildschirmrand
                 {
                     this.Top = Globals.SpoolEditorWindowTop;
                     this.Left = Globals.SpoolEditorWindowLeft;
@@ -573,10 +573,8 @@ namespace SOLRONIX
 
         private void ExecuteWriteSpoolValues(bool close = false)
         {
-            if (_spoolElements == null || _spoolElements.Count == 0)
-                return;
-
-            SpoolEditorUtils.WriteSpoolValues(_spoolElements);
+            if (_spoolElements != null && _spoolElements.Count > 0)
+                SpoolEditorUtils.WriteSpoolValues(_spoolElements);
 
             if (close && _spoolEditorWindow is Window)
             {

@@ -68,13 +68,13 @@ namespace SOLRONIX.ElementEditorFolder
                 Name = name;
                 PossibleSKeys = possibleSKeys;
                 Connectors = connectors;
-                MandatoryAttributes = mandatoryAttributes;
-                SupplementaryAttributes = supplementaryAttributes;
+                MandatoryAttributes = mandatoryAttributes ?? new(); // fehlt die Liste in der Datei: leer statt null
+                SupplementaryAttributes = supplementaryAttributes ?? new();
             }
 
             public override string ToString()
             {
-                return $"ComponentType: {Name}, Connectors: {Connectors}, PossibleSKeys: [{string.Join(", ", PossibleSKeys)}], MandatoryAttributes: {MandatoryAttributes}, SupplementaryAttributes: {SupplementaryAttributes}";
+                return $"ComponentType: {Name}, Connectors: {Connectors}, PossibleSKeys: [{string.Join(", ", PossibleSKeys)}], MandatoryAttributes: [{string.Join(", ", MandatoryAttributes)}], SupplementaryAttributes: [{string.Join(", ", SupplementaryAttributes)}]";
             }
         }
 

@@ -245,7 +245,7 @@ namespace SOLRONIX.ElementEditorFolder
     {
         public static Verbindungselement GetVerbindungselement(string parameterText)
         {
-            string[] data = parameterText.Split('^');
+            string[] data = parameterText.Split('^', 2); // nur am ersten '^': der Typname trägt keins, die Eingaben dürfen es enthalten
             if (data.Length != 2)
             {
                 Logger.Write("Verbindungselement konnte nicht erstellt werden. ParameterText: " + parameterText, LogLevel.Error);
