@@ -245,7 +245,7 @@ namespace SOLRONIX
                     else if (isTransactionMissing && !hasModifiedParameters) t.RollBack();
                 }
             }
-            catch { }
+            catch (Exception ex) { Logger.Write(ex, LogLevel.Error); }
         }
     }
 }

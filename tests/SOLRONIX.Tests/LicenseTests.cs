@@ -108,7 +108,7 @@ namespace SOLRONIX.Tests
 
         private static SecretService Secrets() => new SecretService(Globals.AddinBaseDirectory, DataProtectionScope.LocalMachine);
 
-        private static string ReadLog()
+        internal static string ReadLog()
         {
             Logger.Flush();
             using var stream = new FileStream(Logger.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

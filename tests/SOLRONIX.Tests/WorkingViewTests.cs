@@ -119,6 +119,13 @@ namespace SOLRONIX.Tests
             // gebunden heißt: der Bogen trägt jetzt Element-Werte und Prüfergebnis
             Assert.NotNull(doc.GetElement(new ElementId(301)).get_Parameter(ElementValuesGuid));
             Assert.NotNull(doc.GetElement(new ElementId(301)).get_Parameter(CheckResultGuid));
+
+            // Löschen ohne Parameterliste: der Fehler steht im Log
+            var parameters = ConfigManager.SharedParams.Parameters;
+            ConfigManager.SharedParams.Parameters = null;
+            try { SharedParameterManager.DeleteSharedParameters(doc); }
+            finally { ConfigManager.SharedParams.Parameters = parameters; }
+            Assert.Contains("[Error] [08_SharedParameters.DeleteSharedParameters] System.NullReferenceException", LicenseTests.ReadLog());
         }
 
         [Fact]
