@@ -106,8 +106,6 @@ namespace SOLRONIX
                 Buttons.CreatePushbuttonWithIcon("createIso", i18n.GetString("RibbonButtonText_CreateIso"), $"SOLRONIX.GenerateIsoCommand", $"", "", $"createIso.png"),
             });
 
-            string return2file = "";
-
             // Events innerhalb der Funktion abonnieren
             Logger.Write("Events abonnieren", LogLevel.Debug);
             uiApp.ControlledApplication.ApplicationInitialized += OnApplicationInitialized;

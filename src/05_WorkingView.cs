@@ -162,8 +162,7 @@ namespace SOLRONIX
             // Titel als Fallback (sollte nie leer sein, aber sicherheitshalber)
             string title = !String.IsNullOrEmpty(doc.Title) ? doc.Title : "UNTITLED";
 
-            string key = path + " - " + title;
-            return key;
+            return path + " - " + title;
         }
 
         /// <summary>

@@ -24,8 +24,7 @@ namespace SOLRONIX.ElementEditorFolder
             {
                 stringbuilder.Append($"{attribute.ComponentType}|{attribute.Name.Replace("°", "")}°{attribute.Validator.Input.Replace("°", "")}°");
             }
-            string retunValue = stringbuilder.ToString();
-            return retunValue;
+            return stringbuilder.ToString();
         }
 
         public void LoadFromSerializedAttributes(string serializedAttributes)

@@ -217,8 +217,7 @@ namespace SOLRONIX.ElementEditorFolder
                 using (var reader = new StreamReader(configStream))
                 {
                     string jsonContent = reader.ReadToEnd();
-                    var config = JsonConvert.DeserializeObject<SpriteSheetConfig>(jsonContent);
-                    return config;
+                    return JsonConvert.DeserializeObject<SpriteSheetConfig>(jsonContent);
                 }
             }
         }

@@ -280,12 +280,11 @@ namespace SOLRONIX
             {
                 Selection? sel = uidoc.Selection;
                 var splitPointIds = availableSplitPoints?.Select(e => e.Id).ToList() ?? new List<ElementId>();
-                var selectableIds = splitPointIds;
-                var filter = new SelectionFilter(selectableIds);
+                var filter = new SelectionFilter(splitPointIds);
 
                 Reference? selectedRef = sel.PickObject(ObjectType.Element, filter, "Wähle einen Split-Point aus.");
-                Element? spliPointElement = uidoc.Document.GetElement(selectedRef.ElementId);
-                if (spliPointElement == null) return;
+                Element? splitPointElement = uidoc.Document.GetElement(selectedRef.ElementId);
+                if (splitPointElement == null) return;
 
                 bool isTransactionActive = !ParameterHelper.IsTransactionActive(uidoc.Document);
 
@@ -297,12 +296,12 @@ namespace SOLRONIX
                     if (isTransactionActive) transaction.Start();
 
                     // Connector abrufen
-                    ConnectorManager spliPointEManager = GetConnectorManager(spliPointElement);
-                    if (spliPointEManager == null) return;
+                    ConnectorManager splitPointConnectorManager = GetConnectorManager(splitPointElement);
+                    if (splitPointConnectorManager == null) return;
                     List<Connector> connectorsExternal = new List<Connector>();
 
                     // Finde alle verbundenen Connectoren
-                    foreach (Connector connector in spliPointEManager.Connectors)
+                    foreach (Connector connector in splitPointConnectorManager.Connectors)
                     {
                         if (connector.IsConnected)
                         {
